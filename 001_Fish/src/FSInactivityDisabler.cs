@@ -279,7 +279,7 @@ namespace Fish
 			public const int contentFrame = 2131230744;
 			
 			// aapt resource value: 0x7f08000f
-			public const int displayVid = 2131230735;
+			public const int surfaceView = 2131230735;
 			
 			// aapt resource value: 0x7f080008
 			public const int fragment_container = 2131230728;
@@ -302,6 +302,9 @@ namespace Fish
 			// aapt resource value: 0x7f080000
 			public const int overlayImage = 2131230720;
 			
+			// aapt resource value: 0x7f080019
+			public const int overlayImg = 2131230745;
+			
 			// aapt resource value: 0x7f08000d
 			public const int preview = 2131230733;
 			
@@ -309,7 +312,7 @@ namespace Fish
 			public const int relativeLayout1 = 2131230734;
 			
 			// aapt resource value: 0x7f080004
-			public const int takepicture = 2131230724;
+			public const int BtnTakePicture = 2131230724;
 			
 			// aapt resource value: 0x7f080007
 			public const int textView1 = 2131230727;
@@ -321,7 +324,7 @@ namespace Fish
 			public const int textView3 = 2131230742;
 			
 			// aapt resource value: 0x7f08000b
-			public const int webview = 2131230731;
+			public const int webView1 = 2131230731;
 			
 			// aapt resource value: 0x7f080005
 			public const int webview2 = 2131230725;
@@ -344,7 +347,7 @@ namespace Fish
 		public class Layout {
 			
 			// aapt resource value: 0x7f030000
-			public const int control = 2130903040;
+			public const int buttons = 2130903040;
 			
 			// aapt resource value: 0x7f030001
 			public const int FacebookView = 2130903041;
@@ -359,7 +362,7 @@ namespace Fish
 			public const int NativeCamera = 2130903044;
 			
 			// aapt resource value: 0x7f030005
-			public const int video = 2130903045;
+			public const int VideoRecorder = 2130903045;
 			
 			// aapt resource value: 0x7f030006
 			public const int zcontrol = 2130903046;
