@@ -108,6 +108,24 @@ namespace Java.IO
 
 namespace Java.Util
 {
+	public class LinkedList : Java.Lang.Object
+	{
+		readonly System.Collections.Generic.LinkedList<object> items = new System.Collections.Generic.LinkedList<object>();
+		public bool IsEmpty { get { lock (items) return items.Count == 0; } }
+		public bool Add(object o) { lock (items) items.AddLast(o); return true; }
+		public void Clear() { lock (items) items.Clear(); }
+		public object RemoveFirst()
+		{
+			lock (items) {
+				if (items.Count == 0)
+					throw new InvalidOperationException("NoSuchElementException");
+				object o = items.First.Value;
+				items.RemoveFirst();
+				return o;
+			}
+		}
+	}
+
 	public interface IEnumeration
 	{
 		bool HasMoreElements { get; }

@@ -109,6 +109,43 @@ namespace Fish
 		}
 		
 		/// <summary>
+		/// rgba and overlay each hold width*height pixels of four bytes in R,G,B,A order. A pixel is
+		/// keyed when its hue lies within _tolerance degrees of _hue (either way round the colour
+		/// circle), its saturation is at least _saturation and its value lies from _minValue to
+		/// _maxValue. A keyed pixel takes the overlay's pixel, or without an overlay its alpha
+		/// becomes 0.
+		/// </summary>
+		public unsafe void process( int width, int height, byte* rgba, byte* overlay){
+			FSUtil.FSLog("ChromaKey", "process " + width + "x" + height + (overlay != null ? " with overlay" : ""));
+			float* color = stackalloc float[4];
+			float* hsv = stackalloc float[4];
+			int count = width * height;
+			for (int i = 0; i < count; i++) {
+				byte* pixel = rgba + i * 4;
+				*(color + 0) = *(pixel + 0) / 255f;
+				*(color + 1) = *(pixel + 1) / 255f;
+				*(color + 2) = *(pixel + 2) / 255f;
+				*(color + 3) = *(pixel + 3) / 255f;
+				RGB_to_HSV (color, hsv);
+
+				float delta = Math.Abs(*hsv * 360 - _hue);
+				if (delta > 180)
+					delta = 360 - delta;
+				if (delta <= _tolerance && *(hsv + 1) >= _saturation && *(hsv + 2) >= _minValue && *(hsv + 2) <= _maxValue) {
+					if (overlay != null) {
+						byte* over = overlay + i * 4;
+						*(pixel + 0) = *(over + 0);
+						*(pixel + 1) = *(over + 1);
+						*(pixel + 2) = *(over + 2);
+						*(pixel + 3) = *(over + 3);
+					} else {
+						*(pixel + 3) = 0;
+					}
+				}
+			}
+		}
+		
+		/// <summary>
 		/// color and hsv each point to four floats in R,G,B,A order, with values in 0–1. Hue comes
 		/// out as a fraction in 0–1, so pure green (0,1,0) gives (0.333,1,1).
 		/// </summary>

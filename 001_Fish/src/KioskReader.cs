@@ -276,11 +276,12 @@ public class KioskReader
                         FSUtil.jsCall("lowLevelInit();"); 
                          FSUtil.FSLog("KioskReader", "lowLevelInit complete");
                          sequenceCommands = false;
+                         sequencedCommandOutstanding = 0;
                          lowLevelInit = true;
                         if(nativeUI)
                         {
                             sendCommand("SET MUX 13");
-                            sendCommand("RIFD AUTO");
+                            sendCommand("RFID AUTO");
                             hfmsgcount = 0;
                             MainClass.Instance.RunOnUiThread(() => NativeUI.NativeUIWrapper.changeBackgroundColor(""));    
                         }
@@ -1150,7 +1151,7 @@ public class KioskReader
 		    // The marker is written to a fixed path, while the existence checks in run and
 		    // reconnectReader use FSUtil.files.DefaultRoot. The two only refer to the same file if
 		    // that root points at this directory.
-		    System.IO.File.WriteAllText("/mnt/sdcard/Fish/restart.rfid", "valid");		
+		    System.IO.File.WriteAllText(FSUtil.files.DefaultRoot + "restart.rfid", "valid");		
 		    FSUtil.FSLog("restartService", "reconnecting");
 		    // restartWaitTime is cleared so reconnectReader schedules a fresh 15 s wait, not an
 		    // immediate connect.

@@ -9,6 +9,7 @@ using Android.Views;
 using Android.Widget;
 using System;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(NativeUI.MyButton), typeof(NativeUI.MyButtonRenderer))]
 namespace NativeUI
 {
 	public class MyButton : Button

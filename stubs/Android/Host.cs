@@ -82,7 +82,8 @@ namespace Android.App
 				if (t != null)
 					return t;
 			}
-			return null;
+			// Not loaded yet: the class's first namespace part names its assembly (Fish, NativeUI).
+			return Type.GetType(name + ", " + name.Split('.')[0], false);
 		}
 
 		// Starts the UI thread and the manifest's launcher activity.
@@ -90,6 +91,7 @@ namespace Android.App
 		{
 			Looper.PrepareMainLooper();
 			XDocument manifest = Manifest();
+			Directory.CreateDirectory("/mnt/sdcard");
 			XElement launcher = manifest.Descendants("activity").First(a => a.Descendants("category")
 				.Any(c => (string)c.Attribute(AndroidNs + "name") == "android.intent.category.LAUNCHER"));
 			Type type = FindType((string)launcher.Attribute(AndroidNs + "name"));

@@ -72,6 +72,7 @@ namespace Android.OS
 
 	public class Handler : Java.Lang.Object
 	{
+		static readonly System.Collections.Generic.HashSet<Timer> pending = new System.Collections.Generic.HashSet<Timer>();
 		readonly Looper looper;
 
 		public Handler() : this(Looper.MyLooper() ?? Looper.MainLooper) { }
@@ -85,7 +86,15 @@ namespace Android.OS
 
 		public bool PostDelayed(Action action, long delayMillis)
 		{
-			new Timer(_ => looper.Post(action), null, delayMillis, Timeout.Infinite);
+			Timer timer = null;
+			timer = new Timer(_ => {
+				lock (pending)
+					pending.Remove(timer);
+				looper.Post(action);
+			});
+			lock (pending)
+				pending.Add(timer);
+			timer.Change(delayMillis, Timeout.Infinite);
 			return true;
 		}
 	}

@@ -39,6 +39,7 @@ namespace Android.Views
 		public Java.Lang.Object Tag { get; set; }
 		public ViewStates Visibility { get; set; }
 		public bool Clickable { get; set; }
+		public bool DrawingCacheEnabled { get; set; }
 		public ViewGroup.LayoutParams LayoutParameters { get; set; }
 		public ViewGroup Parent { get; internal set; }
 		public object ApplicationWindowToken { get { return this; } }

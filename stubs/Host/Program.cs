@@ -29,8 +29,11 @@ namespace Host
 
 		public static int Main(string[] args)
 		{
-			if (args.Length > 0 && args[0] != "app")
-				return Servers.Run(args);
+			switch (args.Length > 0 ? args[0] : "app") {
+			case "backend": Backend.Run(args); return 0;
+			case "reader": ReaderService.Run(args); return 0;
+			case "minime-service": MiniMeService.Run(args); return 0;
+			}
 			Console.WriteLine(Help);
 			AndroidHost.Start();
 			string line;
