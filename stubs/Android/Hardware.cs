@@ -445,7 +445,7 @@ namespace Android.Hardware.Usb
 	{
 		public const int UserWords = 256;
 		static readonly Dictionary<string, ushort[]> memory = new Dictionary<string, ushort[]>();
-		readonly List<string> field = new List<string>();
+		readonly List<string> inField = new List<string>();
 
 		internal MiniMeDevice()
 			: base(4901, 49193, new UsbInterface(3, new UsbEndpoint(0x81, UsbAddressing.XferInterrupt), new UsbEndpoint(0x01, UsbAddressing.XferInterrupt)))
@@ -463,18 +463,18 @@ namespace Android.Hardware.Usb
 				throw new ArgumentException("EPC must be 1 to 12 words of hex: " + epcHex);
 			lock (memory) {
 				User(epc);
-				if (!field.Contains(epc))
-					field.Add(epc);
+				if (!inField.Contains(epc))
+					inField.Add(epc);
 			}
 		}
 
 		public void RemoveTag(string epcHex)
 		{
 			lock (memory)
-				field.Remove(Norm(epcHex));
+				inField.Remove(Norm(epcHex));
 		}
 
-		public IList<string> Tags { get { lock (memory) return field.ToList(); } }
+		public IList<string> Tags { get { lock (memory) return inField.ToList(); } }
 
 		// The tag's user memory (live), for the host to preset or look at.
 		public ushort[] User(string epcHex)
@@ -499,10 +499,10 @@ namespace Android.Hardware.Usb
 				return r;
 			}
 			lock (memory) {
-				string tag = field.FirstOrDefault();
+				string tag = inField.FirstOrDefault();
 				switch (frame[0]) {
 				case 0x31: // inventory: count, PC+EPC length, PC, EPC
-					r[3] = (byte)field.Count;
+					r[3] = (byte)inField.Count;
 					if (tag != null) {
 						byte[] epc = Hex(tag);
 						r[4] = (byte)(epc.Length + 2);
