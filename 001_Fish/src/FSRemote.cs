@@ -408,7 +408,7 @@ namespace Fish
                             FSUtil.FSLog("", "integration send complete: " + resp);
                             integrationSend = false;
                             FSUtil.FSLog("", "integration send complete deleting: " + integrationFilename);
-                            File.Delete(integrationFilename);
+                            files.deleteIntegrationTransaction();
                         }
                     }
                     catch (Exception ex)
@@ -666,6 +666,19 @@ namespace Fish
                     filescanInterval = 0;
                     string responsecode = "ok";
                     FSUtil.bypass = false;
+
+                    // In batch mode (tap tower) 20 or more queued entries are bundled by
+                    // processLargeQueue, and the folder is scanned again for the new files.
+                    if (useBatch && files.getTransactionCount() >= 20)
+                    {
+                        string[] queued = Directory.GetFiles(files.TransDir, "trans_*.col");
+                        Array.Sort(queued);
+                        if (queued.Length >= 20)
+                        {
+                            processLargeQueue(queued);
+                            files.initTransactions();
+                        }
+                    }
 
                     string fn = files.getNextTransaction();
                     if (fn != null)

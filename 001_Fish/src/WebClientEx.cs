@@ -19,8 +19,8 @@ namespace Fish
         protected override WebRequest GetWebRequest(Uri address)
         {
             var result = base.GetWebRequest(address);
-            // Every request built by this client gets a fixed 15000 ms timeout.
-            result.Timeout = 15000;
+            // A request gets the client's Timeout, or 15000 ms when none is set.
+            result.Timeout = Timeout != 0 ? Timeout : 15000;
             return result;
         }
     }
