@@ -81,11 +81,9 @@ namespace Fish
 
 			b.LayoutParameters = layoutParams;
 
-			// With a custom button image set, setupButtonClick is not called here.
 			if (FSUtil.cameraButtonDefaultImage != "")
 				setButtonImage (FSUtil.cameraButtonDefaultImage);
-			else
-				setupButtonClick ();
+			setupButtonClick ();
 
 			if (FSUtil.cameraOverlayDefaultImage != "" && FSUtil.useCameraOverlay)
 				setOverlayImage (FSUtil.cameraOverlayDefaultImage);

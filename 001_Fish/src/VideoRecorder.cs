@@ -66,11 +66,9 @@ namespace Fish
 
 			b.LayoutParameters = layoutParams;
 			ImageButton btnTakePicture = FindViewById<ImageButton> (Resource.Id.BtnTakePicture);
-			// With a custom button image set, no click handler is attached here.
 			if (FSUtil.videoButtonDefaultImage != "")
 				setButtonImage (FSUtil.videoButtonDefaultImage);
-			else
-				btnTakePicture.Click += HandleBtnToggleClick;
+			btnTakePicture.Click += HandleBtnToggleClick;
 
 
 			sv = FindViewById<SurfaceView> (Resource.Id.surfaceView);

@@ -209,7 +209,8 @@ namespace Android.Graphics
 			return Decode(part, options);
 		}
 
-		// Returns null for data that is no image. InSampleSize n gives 1/n of each side.
+		// Returns null for data that is no image. InSampleSize n gives 1/n of each side, n rounded
+		// down to a power of 2 as Android's decoder does.
 		static Bitmap Decode(byte[] data, Options options)
 		{
 			System.Drawing.Bitmap source;
@@ -221,7 +222,9 @@ namespace Android.Graphics
 				return null;
 			}
 			using (source) {
-				int sample = options == null || options.InSampleSize < 1 ? 1 : options.InSampleSize;
+				int sample = 1;
+				while (options != null && sample * 2 <= options.InSampleSize)
+					sample *= 2;
 				int w = Math.Max(1, source.Width / sample), h = Math.Max(1, source.Height / sample);
 				if (options != null) {
 					options.OutWidth = w;
