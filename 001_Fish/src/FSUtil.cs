@@ -135,7 +135,9 @@ namespace Fish
 			metadata["app_id"] = packageName;
 
 			FSRemote.GetInstance();
-			MainClass.startWebView();
+			// A view left by a finished activity restarts the activity, whose own init goes on.
+			if (MainClass.startWebView())
+				return;
 
 			// In native-UI mode OnCreate starts the reader itself.
 			if (MainClass.isTapTower && !KioskReader.nativeUI && !MainClass.initcomplete)
