@@ -689,6 +689,8 @@ namespace Fish
 
 		void getID(Intent intent) {
 			FSUtil.FSLog("tag", "getID");
+			// The NDEF text the tap carries, for rfidRead to hand on when rfidUseNdef is on.
+			MainClass.rfidLastNdefRead = readTag();
 
 			if (tagId != "")
 				MainClass.rfidRead(this, tagId, intent);

@@ -156,6 +156,7 @@ public class KioskReader
         simulation["maxTimeShortReach"] = maxTimeShortReach;        
         simulation["baseShortReach"] = baseShortReach;
         simulationTime = 0;
+        simStartTicks = 0;
         simulationStart = true;
     }
     
@@ -608,9 +609,10 @@ public class KioskReader
 
 	public static void stepSimulation()
 	{
-		// Initialisation happens on the first step, because startSimulation resets simulationTime
-		// to 0. The stop time and first event times are all in ms from simStartTicks.
-		if(simulationTime == 0)
+		// Initialisation happens on the first step, because startSimulation clears simStartTicks
+		// (simulationTime is still 0 just after it). The stop time and first event times are all
+		// in ms from simStartTicks.
+		if(simStartTicks == 0)
 		{
 			simRandom = new Random();
             simulationStopTime = Convert.ToInt32((String)simulation["duration"]);                
@@ -624,6 +626,8 @@ public class KioskReader
         if(simulationTime >= simulationStopTime)
         {
             simulationStart  = false;
+            // Long-reach tags still active are dropped here, or they would be reported forever.
+            simActiveLongTags.Clear();
             FSUtil.FSLog("KioskReader", "simulation finished...");
             return;
         }      
@@ -1148,9 +1152,6 @@ public class KioskReader
         {
             FSUtil.FSLog("restartService", "restarting...........");
             System.IO.File.Delete(FSUtil.files.DefaultRoot + "restarted.rfid");
-		    // The marker is written to a fixed path, while the existence checks in run and
-		    // reconnectReader use FSUtil.files.DefaultRoot. The two only refer to the same file if
-		    // that root points at this directory.
 		    System.IO.File.WriteAllText(FSUtil.files.DefaultRoot + "restart.rfid", "valid");		
 		    FSUtil.FSLog("restartService", "reconnecting");
 		    // restartWaitTime is cleared so reconnectReader schedules a fresh 15 s wait, not an
