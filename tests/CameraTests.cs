@@ -201,7 +201,9 @@ namespace Fish.Tests
 				Assert.NotNull(MainClass.internalMiniMe);
 				Assert.NotNull(App.Run("usb attach camera " + folder, "usb: permission granted"));
 				Assert.True(AndroidHost.WaitFor(() => MainClass.cameraDevice != null));
-				FSUtil.currentEvent["HostUrl"] = "http://127.0.0.1:9/";
+				// The timers run only with a HostUrl, read from the configuration on every checkin.
+				File.WriteAllText(FSUtil.files.FishRoot + "initContext.json", "{\"HostUrl\": \"http://127.0.0.1:9/\"}");
+				Js("FSApplication.refresh");
 				Js("FSUtil.finalImageRotate", "[90]");
 				Assert.NotNull(App.Run("js {\"func\":\"FSRemote.needExternalPhoto\",\"args\":[true]}", "page: pictureTaken("));
 				Assert.Equal("486x648", Dim(FSUtil.pictureFilePath));
@@ -214,7 +216,8 @@ namespace Fish.Tests
 				Js("FSUtil.remoteVideo", "[false]");
 				Assert.NotNull(App.Run("js {\"func\":\"FSRemote.needExternalPhoto\",\"args\":[true]}", "load: file://"));
 			} finally {
-				FSUtil.currentEvent["HostUrl"] = "";
+				File.Delete(FSUtil.files.FishRoot + "initContext.json");
+				FSApplication.GetInstance().refresh();
 				if (Host.Devices.Camera != null)
 					App.Run("usb detach camera");
 				MainClass.cameraDevice = null;
