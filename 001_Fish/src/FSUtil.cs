@@ -549,11 +549,17 @@ namespace Fish
 			return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
 		}
 
-		public static void startCamera()
+		// The next picture or video: a name of the time in fullPath, which is created if missing.
+		private static void newPictureFile(string prefix, string extension)
 		{
 			Directory.CreateDirectory(fullPath);
-			newPictureName = "picture_" + FSRemote.getTimeFile() + ".jpg";
+			newPictureName = prefix + FSRemote.getTimeFile() + extension;
 			pictureFilePath = fullPath + newPictureName;
+		}
+
+		public static void startCamera()
+		{
+			newPictureFile("picture_", ".jpg");
 			usingNativeCamera = true;
 			FSLog("startCamera", pictureFilePath);
 			MainClass.Instance.RunOnUiThread(() => MainClass.Instance.StartActivityForResult(typeof(NativeCamera), MainClass.FSActivityRequestCamera));
@@ -561,9 +567,7 @@ namespace Fish
 
 		public static void startVideo()
 		{
-			Directory.CreateDirectory(fullPath);
-			newPictureName = "video_" + FSRemote.getTimeFile() + ".mp4";
-			pictureFilePath = fullPath + newPictureName;
+			newPictureFile("video_", ".mp4");
 			FSLog("startVideo", pictureFilePath);
 			MainClass.Instance.RunOnUiThread(() => MainClass.Instance.StartActivityForResult(typeof(VideoRecorder), MainClass.FSActivityRequestVideo));
 		}
@@ -612,9 +616,7 @@ namespace Fish
 		public static void GetPictureRemoteThread()
 		{
 			FSRemote.needExternalPhoto = false;
-			Directory.CreateDirectory(fullPath);
-			newPictureName = "picture_" + FSRemote.getTimeFile() + ".jpg";
-			pictureFilePath = fullPath + newPictureName;
+			newPictureFile("picture_", ".jpg");
 			usingNativeCamera = false;
 			if (MainClass.getLastPictureFromCameraUSB(fullPath, newPictureName) == "")
 				afterPictureTaken();
@@ -625,9 +627,7 @@ namespace Fish
 		public static void GetVideoRemoteThread()
 		{
 			FSRemote.needExternalPhoto = false;
-			Directory.CreateDirectory(fullPath);
-			newPictureName = "video_" + FSRemote.getTimeFile() + ".mp4";
-			pictureFilePath = fullPath + newPictureName;
+			newPictureFile("video_", ".mp4");
 			if (MainClass.getLastPictureFromCameraUSB(fullPath, newPictureName) == "")
 				afterVideoTaken();
 			else
