@@ -127,8 +127,9 @@ namespace Fish.Tests
 			lock (ReaderService.Commands) return ReaderService.Commands.Skip(n).Where(c => c != "HF READ").ToArray();
 		}
 
+		// A write asked for with the tag still there goes out at once, not after the watchdog.
 		[Fact]
-		public void TagInTagModeGivesRfidRead()
+		public void TagInTagModeGivesRfidReadThenAWriteGoesOut()
 		{
 			Rfid.Js("FSUtil.rfidMode", "tag");
 			Rfid.Js("FSUtil.rfidPending", "true");
@@ -136,6 +137,10 @@ namespace Fish.Tests
 			ReaderService.PutTag(Hf, false);
 			Assert.NotNull(Rfid.Wait(from, "page: rfidRead(\"" + Hf + "\");"));
 			Assert.False(FSUtil.rfidPending);
+			Thread.Sleep(2 * KioskReader.scanInterval);
+			from = AndroidHost.OutputCount;
+			Rfid.Ask("write", "22=0BADF00D");
+			Assert.Equal("page: fs_tag.flushFieldsCallback(\"" + Hf + ";True\");", Rfid.Wait(from, "flushFieldsCallback", 2500));
 		}
 
 		// Each block is written (HF WB with the word's bytes swapped by endianAdj) and read back

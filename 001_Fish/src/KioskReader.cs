@@ -333,6 +333,9 @@ public class KioskReader
                                     }
                                     else if (FSUtil.rfidMode == "tag" && !FSUtil.zoneManagement)
                                     {
+                                        // The id is the whole answer, so no block command is
+                                        // left waiting on this tag.
+                                        foundTag = false;
                                         MainClass.Instance.RunOnUiThread(() => FSUtil.processGetRfid(returnData));
                                     }
 
