@@ -44,7 +44,6 @@ namespace Fish.Tests
 			FSRemote.checkinInterval = 115;
 			FSRemote.numCheckinFails = FSRemote.restartingNetwork = 0;
 			FSRemote.purgeQueue();
-			FSUtil.files.initTransactions();
 			FSUtil.currentStatus.Set("Queue", "0");
 			FSUtil.currentStatus.Set("Queue_Integration", "0");
 			FSUtil.currentEvent.Remove("supports_visit_batch");
@@ -210,6 +209,26 @@ namespace Fish.Tests
 			Assert.NotNull(AndroidHost.WaitForOutput(from, "page: refreshControl({\"Queue\":\"0\""));
 			Assert.Equal("record_visit", Commands().Single());
 			Assert.Empty(Queued());
+		}
+
+		// After either purge what is left, and what is queued later, is still sent.
+		[Theory]
+		[InlineData("FSRemote.purgeQueue", 0)]
+		[InlineData("FSRemote.purgeQueueTop", 1)]
+		public void QueueMovesOnAfterAPurge(string purge, int left)
+		{
+			Configure("/module/other");
+			Page("FSRemote.queueTransaction", "{\"command\":\"first\"}");
+			Page("FSRemote.queueTransaction", "{\"command\":\"second\"}");
+			Thread.Sleep(1500);
+			Page(purge);
+			Assert.Equal(left, Queued().Length);
+			Configure();
+			int from = AndroidHost.OutputCount;
+			Page("FSRemote.queueTransaction", "{\"command\":\"after\"}");
+			Assert.NotNull(AndroidHost.WaitForOutput(from, "page: refreshControl({\"Queue\":\"0\""));
+			Assert.Equal(left + 1, Commands().Length);
+			Assert.Equal("after", Commands().Last());
 		}
 
 		[Fact]

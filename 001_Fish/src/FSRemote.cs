@@ -132,6 +132,7 @@ namespace Fish
             {
                 File.Delete(item);
             }
+            files.initTransactions();
         }
         public static void purgeQueueTop()
         {
@@ -140,6 +141,7 @@ namespace Fish
             {
                 File.Delete(fileNames[0]);
             }
+            files.initTransactions();
         }
 
         public Dictionary<string, object> getMetadata()
