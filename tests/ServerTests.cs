@@ -218,17 +218,18 @@ namespace Fish.Tests
 		public void QueueMovesOnAfterAPurge(string purge, int left)
 		{
 			Configure("/module/other");
+			int from = AndroidHost.OutputCount;
 			Page("FSRemote.queueTransaction", "{\"command\":\"first\"}");
 			Page("FSRemote.queueTransaction", "{\"command\":\"second\"}");
-			Thread.Sleep(1500);
+			Assert.NotNull(AndroidHost.WaitForOutput(from, "page: refreshControl({\"Queue\":\"2\""));
+			from = AndroidHost.OutputCount;
 			Page(purge);
 			Assert.Equal(left, Queued().Length);
 			Configure();
-			int from = AndroidHost.OutputCount;
 			Page("FSRemote.queueTransaction", "{\"command\":\"after\"}");
-			Assert.NotNull(AndroidHost.WaitForOutput(from, "page: refreshControl({\"Queue\":\"0\""));
-			Assert.Equal(left + 1, Commands().Length);
+			Wait(() => Commands().Length == left + 1 && Queued().Length == 0);
 			Assert.Equal("after", Commands().Last());
+			Assert.NotNull(AndroidHost.WaitForOutput(from, "page: refreshControl({\"Queue\":\"0\""));
 		}
 
 		[Fact]
