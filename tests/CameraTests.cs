@@ -103,6 +103,25 @@ namespace Fish.Tests
 			}
 		}
 
+		// The preview gets the preview size asked for, and a focus mode the camera has: the back
+		// camera continuous-picture, the front one (auto and fixed only) auto.
+		[Theory]
+		[InlineData(false, "continuous-picture")]
+		[InlineData(true, "auto")]
+		public void PreviewGetsItsSizeAndASupportedFocusMode(bool front, string focus)
+		{
+			FSUtil.previewWidth = 1280; FSUtil.previewHeight = 720; FSUtil.useFrontCamera = front;
+			try {
+				Open("startCamera", "NativeCamera");
+				Android.Hardware.Camera.Parameters p = NativeCamera.mPreview.mCamera.GetParameters();
+				Assert.Equal("1280x720", p.PreviewSize.ToString());
+				Assert.Equal(focus, p.FocusMode);
+			} finally {
+				Leave();
+				FSUtil.previewWidth = 640; FSUtil.previewHeight = 480; FSUtil.useFrontCamera = false;
+			}
+		}
+
 		[Fact]
 		public void ThreeBackPressesCancelTheCameraAndRestart()
 		{
@@ -168,14 +187,13 @@ namespace Fish.Tests
 			}
 		}
 
-		// The recording cannot open its file, so the stop fails: videoTaken false -> restart.
+		// The recording cannot open its file, so it cannot start: videoTaken false -> restart.
 		[Fact]
 		public void AFailedRecordingRestarts()
 		{
 			try {
 				Open("startVideo", "VideoRecorder");
 				Js("FSUtil.newPictureName", "[\"missing/v.mp4\"]");
-				App.Run("click BtnTakePicture");
 				int from = AndroidHost.OutputCount;
 				Assert.NotNull(App.Run("click BtnTakePicture", "load: file://"));
 				AssertBackOnMain();
@@ -183,6 +201,24 @@ namespace Fish.Tests
 			} finally {
 				Leave();
 				FSUtil.newPictureName = "";
+			}
+		}
+
+		// Back leaves the video screen with no result: a restart; leaving it, recording or not, lets
+		// the camera go.
+		[Fact]
+		public void LeavingTheVideoScreenRestartsAndFreesTheCamera()
+		{
+			try {
+				Open("startVideo", "VideoRecorder");
+				Assert.NotNull(App.Run("key back", "load: file://"));
+				AssertBackOnMain();
+				Open("startVideo", "VideoRecorder");
+				App.Run("click BtnTakePicture");
+				App.Run("key back");
+				AssertBackOnMain();
+			} finally {
+				Leave();
 			}
 		}
 

@@ -122,6 +122,33 @@ namespace Fish.Tests
 			Assert.Equal(2, f.getTransactionCount());
 		}
 
+		// Both rings keep a null end (more .int files than fit load short of it), count round the
+		// end once the insert index wraps, and a full integration ring takes new files after its
+		// rescan.
+		[Fact]
+		public void RingsStopShortOfTransMaxAndCountRoundTheEnd()
+		{
+			FSFileManager f = new FSFileManager { TransMax = 4, TransDir = temp };
+			File.WriteAllText(temp + "t_1_a.col", "a");
+			File.WriteAllText(temp + "t_2_b.col", "b");
+			for (int i = 1; i <= 5; i++)
+				File.WriteAllText(temp + "i_" + i + "_x.int", "");
+			f.initTransactions();
+			Assert.Equal(3, f.getIntegrationTransactionCount());
+			f.deleteTransaction();
+			f.AddTransaction(temp + "t_3_c.col");
+			f.AddTransaction(temp + "t_4_d.col");
+			Assert.Equal(3, f.getTransactionCount());
+			for (int i = 0; i < 3; i++)
+				f.deleteIntegrationTransaction();
+			Assert.Null(f.getNextIntegrationTransaction());
+			Assert.Equal(temp + "i_4_x.int", f.getNextIntegrationTransaction());
+			f.deleteIntegrationTransaction();
+			f.AddIntegrationTransaction(temp + "i_6_x.int");
+			f.AddIntegrationTransaction(temp + "i_7_x.int");
+			Assert.Equal(3, f.getIntegrationTransactionCount());
+		}
+
 		[Fact]
 		public void LogFilterKeepsMatchingFieldsAndDeleteLogStartsANewLog()
 		{
@@ -196,6 +223,7 @@ namespace Fish.Tests
 			try {
 				Db(db, "ann");
 				Assert.Equal(Answer("true"), Page.Answer("SQLite.openDB", "t1people.db"));
+				Assert.Contains("no such column", Page.Logged(() => App.Run(Page.Js("SQLite.runQuery", "answer", "select nope from people"))));
 				string rows = Page.Value(Page.Answer("SQLite.runQuery", "select name, age from people order by age"));
 				Assert.Equal("[{\"name\":\"ann\",\"age\":31},{\"name\":\"bob\",\"age\":42}]", JArray.Parse(rows).ToString(Newtonsoft.Json.Formatting.None));
 			} finally {
@@ -332,6 +360,13 @@ namespace Fish.Tests
 			string log = Page.Logged(() => App.Run(Page.Js("runShellCommand", null, "/bin/hostname", "")));
 			Assert.Contains("runShellCommand /bin/hostname  = " + System.Net.Dns.GetHostName(), log);
 			Assert.Contains("runShellCommand error", Page.Logged(() => App.Run(Page.Js("runShellCommand", null, "/no/such/program", ""))));
+			// Arguments go to the program, and output larger than a pipe holds is read whole.
+			log = Page.Logged(() => {
+				System.Threading.Thread call = new System.Threading.Thread(() => App.Run(Page.Js("runShellCommand", null, "/usr/bin/seq", "1 20000")));
+				call.Start();
+				Assert.True(call.Join(20000));
+			});
+			Assert.Contains("runShellCommand /usr/bin/seq 1 20000 = 1\n2\n", log);
 		}
 
 		[Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -174,6 +175,20 @@ namespace Fish.Tests
 			Assert.Equal("00000000", ReaderService.Block(tag, 5));
 		}
 
+		// A read that fails at a later block (past the tag's 64) ends there; the next read starts
+		// at its own first block.
+		[Fact]
+		public void FailedLaterBlockEndsTheReadAndTheNextStartsAtItsFirst()
+		{
+			int from = AndroidHost.OutputCount;
+			Rfid.Ask("read", "04,40");
+			ReaderService.PutTag(Hf, false);
+			Assert.Equal("page: fs_tag.readFieldsCallback(\"" + Hf + "\",\"04,40=\");", Rfid.Wait(from, "readFieldsCallback"));
+			from = AndroidHost.OutputCount;
+			Rfid.Ask("read", "06,07");
+			Assert.Equal("page: fs_tag.readFieldsCallback(\"" + Hf + "\",\"06=00000000,07=00000000\");", Rfid.Wait(from, "readFieldsCallback"));
+		}
+
 		// A read that times out is not answered; the request stays for the next try.
 		[Fact]
 		public void StalledReadStaysPendingUntilTheReaderAnswers()
@@ -228,8 +243,26 @@ namespace Fish.Tests
 			Assert.Equal(ids, found.Distinct().OrderBy(id => id));
 		}
 
+		// A blank line in a receive that ends mid-line is no line end: the cut line waits for the
+		// rest, and no line reaches the page twice.
+		[Fact]
+		public void BlankLineBeforeACutLineIsNotTakenForItsEnd()
+		{
+			Rfid.Js("FSUtil.zoneManagement", "true");
+			ReaderService.Heartbeats = false;
+			Thread.Sleep(1200);
+			int from = AndroidHost.OutputCount;
+			ReaderService.SendRaw("[t]@AAA1,A2,1,96\n\n[t]@AAA2");
+			Thread.Sleep(4 * KioskReader.scanInterval);
+			ReaderService.SendRaw(",A2,1,96\n");
+			Assert.NotNull(Rfid.Wait(from, "]@AAA2,A2,1,96-%%-", 5000));
+			string all = string.Concat(AndroidHost.OutputSince(from).Where(l => l.StartsWith("page: uhfTagsFoundProcess(")));
+			Assert.Single(Regex.Matches(all, "@AAA1,").Cast<Match>());
+			Assert.DoesNotContain("@AAA2-%%-", all);
+		}
+
 		// Heartbeats stop: the reader is restarted and the page told lowLevelFail(); once it is back
-		// the init commands go out one at a time (each waits up to 3 s for its ACK) until the
+		// the init commands go out one at a time, each after the last one's ACK, until the
 		// METADATA2 reply gives lowLevelInit(). The 20 s check is brought forward.
 		[Fact]
 		public void HeartbeatLossReconnectsAndInitsAgain()
@@ -241,7 +274,8 @@ namespace Fish.Tests
 			KioskReader.lastCheckTime = 1;
 			Assert.NotNull(Rfid.Wait(from, "page: lowLevelFail();", 5000));
 			ReaderService.Heartbeats = true;
-			Assert.NotNull(Rfid.Wait(from, "page: lowLevelInit();", 60000));
+			Assert.True(AndroidHost.WaitFor(() => CommandsSince(n).Length > 0, 60000));
+			Assert.NotNull(Rfid.Wait(from, "page: lowLevelInit();", 5000));
 			Assert.Equal(new[] { "SET HEARTBEATTIMER 1", "SET HEARTBEAT ENABLED", "SET SESSIONVAL 0", "SET MEMBANK USER", "SET ADDR 00", "SET READWORDCOUNT 2", "SET TAGMETADATA2 DATA" }, CommandsSince(n));
 		}
 
@@ -267,21 +301,28 @@ namespace Fish.Tests
 		}
 
 		// Zone simulation with fixed draws (max = min + 1): ids are the base and the draw in hex,
-		// padded to 24 minus the setting name's length. Long-reach tags are reported until their
-		// dwell ends, the short one once; none once the simulation is over.
+		// 24 characters in all. Long-reach tags are reported until their dwell ends, the short one
+		// once; none once the simulation is over, or once it is stopped.
 		[Fact]
 		public void ZoneSimulationReportsTagsUntilItEnds()
 		{
 			Rfid.Js("FSUtil.zoneManagement", "true");
 			int from = AndroidHost.OutputCount;
 			Rfid.Js("KioskReader.startSimulation", "2500", "AAAA", "200", "201", "400", "401", "BBBB", "300", "301");
-			Assert.NotNull(Rfid.Wait(from, "]@AAAA000000000C8,A1,1,96-%%-", 5000));
-			Assert.NotNull(Rfid.Wait(from, "]@BBBB000000012C,A4,1,96-%%-", 5000));
+			Assert.NotNull(Rfid.Wait(from, "]@AAAA000000000000000000C8,A1,1,96-%%-", 5000));
+			Assert.NotNull(Rfid.Wait(from, "]@BBBB0000000000000000012C,A4,1,96-%%-", 5000));
 			Assert.True(AndroidHost.WaitFor(() => !KioskReader.simulationStart, 5000));
 			Assert.Empty(KioskReader.simActiveLongTags);
 			from = AndroidHost.OutputCount;
 			Thread.Sleep(2500);
 			Assert.Null(AndroidHost.WaitForOutput(from, "@AAAA", 0));
+			Rfid.Js("KioskReader.startSimulation", "60000", "CCCC", "200", "201", "60000", "60001", "DDDD", "60000", "60001");
+			Assert.NotNull(Rfid.Wait(from, "]@CCCC", 5000));
+			Rfid.Js("KioskReader.stopSimulation");
+			Thread.Sleep(500);
+			from = AndroidHost.OutputCount;
+			Thread.Sleep(2500);
+			Assert.Null(AndroidHost.WaitForOutput(from, "@CCCC", 0));
 		}
 	}
 
@@ -345,9 +386,10 @@ namespace Fish.Tests
 			Assert.True(AndroidHost.WaitFor(() => !MainClass.miniMeConnected));
 		}
 
-		// Caller block N is words 2N and 2N+1. A write is judged by reading back, case-sensitive;
-		// data of 4 hex digits or fewer is not written; entries overlapping in words write
-		// nothing; a word is padded with 0; a read with no tag fails with the reader's status.
+		// Caller block N is words 2N and 2N+1. A write is judged by reading back 8 hex digits a
+		// block, in either case; data of 4 hex digits or fewer is not written; where one entry's
+		// data runs into the next entry's block, that entry's data is written there; a word is
+		// padded with 0; a read with no tag fails with the reader's status.
 		[Fact]
 		public void BlocksMapToWordPairsAndWritesAreReadBack()
 		{
@@ -360,17 +402,46 @@ namespace Fish.Tests
 			Assert.True(mm.writeBlocks("40=11112222"));
 			Assert.Equal(new ushort[] { 0x1111, 0x2222 }, user.Skip(80).Take(2));
 			Assert.Equal("40=11112222", mm.readBlocks("40"));
-			Assert.False(mm.writeBlocks("41=aaaabbbb"));
-			Assert.Equal(0xAAAA, user[82]);
+			Assert.True(mm.writeBlocks("41=aaaabbbb"));
+			Assert.Equal(new ushort[] { 0xAAAA, 0xBBBB }, user.Skip(82).Take(2));
 			Assert.False(mm.writeBlocks("42=12"));
 			Assert.Equal(0, user[84]);
-			Assert.False(mm.writeBlocks("43=1111222233334444,44=55556666"));
-			Assert.Equal(0, user[86]);
+			Assert.True(mm.writeBlocks("43=1111222233334444,44=5555666677778888"));
+			Assert.Equal(new ushort[] { 0x1111, 0x2222, 0x5555, 0x6666, 0x7777, 0x8888 }, user.Skip(86).Take(6));
 			mm.writeBlock(90, "7b2");
 			Assert.Equal(0x7B20, user[90]);
 			device.RemoveTag(Epc2);
 			Assert.Equal("error RFID_ERROR_18K6C_NOREPLY", mm.readBlock(90));
 			Assert.Equal("", mm.readBlocks("45"));
+		}
+
+		// Detaches: another device's (the camera) leaves the reader connected and reading; one
+		// before any reader was connected throws nothing.
+		[Fact]
+		public void CameraDetachLeavesTheReaderReading()
+		{
+			typeof(UsbCommunication).GetField("mThread", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			Assert.False(new UsbCommunication().setUsbInterface(null, null));
+			Attach(5);
+			string folder = Path.Combine(Path.GetTempPath(), "t5cam" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			try {
+				App.Run("usb attach camera " + folder, "usb: attached");
+				int start = File.ReadAllText(FSUtil.files.LogFile).Length;
+				Func<string> logged = () => File.ReadAllText(FSUtil.files.LogFile).Substring(start);
+				App.Run("usb detach camera", "usb: detached");
+				Assert.True(AndroidHost.WaitFor(() => logged().Contains("USB detached")));
+				Thread.Sleep(500);
+				Assert.DoesNotContain("disconnected", logged());
+				Assert.True(MainClass.miniMeConnected);
+				Rfid.Js("FSUtil.rfidMode", "tag");
+				Rfid.Js("FSUtil.rfidPending", "true");
+				Assert.NotNull(App.Run("tag " + Epc, "page: rfidRead(\"" + Epc + "\");"));
+			} finally {
+				if (Devices.Camera != null)
+					App.Run("usb detach camera");
+				Directory.Delete(folder, true);
+			}
 		}
 
 		// The page's request goes out as "mode;blocks" on UDP 11000; the replies on 11001 reach
@@ -460,21 +531,21 @@ namespace Fish.Tests
 			Assert.Equal("page: fs_tag.readFieldsCallback(\"" + id + "\",\"" + blocks + "\");", Tap(id, "page: fs_tag.readFieldsCallback("));
 		}
 
-		// With NDEF a tap writes rfidNextNdefWrite as a text record (language length, "en", text)
-		// and hands on the text the tag held, so the next tap reads what this one wrote.
+		// With NDEF a tap writes rfidNextNdefWrite as a text record (language length, "en", UTF-8
+		// text) and hands on the text the tag held, so the next tap reads what this one wrote.
 		[Fact]
 		public void NdefTextWrittenByOneTapIsReadByTheNext()
 		{
 			const string id = "E0040150C0FFEE05";
 			Rfid.Js("MainClass.rfidUseNdef", "true");
-			Rfid.Js("MainClass.rfidNextNdefWrite", "hello");
+			Rfid.Js("MainClass.rfidNextNdefWrite", "héllo");
 			Rfid.Js("FSUtil.rfidPending", "true");
 			int from = AndroidHost.OutputCount;
 			Assert.NotNull(Tap(id, "page: rfidRead(\"" + id + "\");"));
 			Assert.Null(AndroidHost.WaitForOutput(from, "page: rfidReadNdef", 0));
-			Assert.Equal(new byte[] { 2, (byte)'e', (byte)'n', (byte)'h', (byte)'e', (byte)'l', (byte)'l', (byte)'o' }, Ndef.Get(Tag.Create(id)).CachedNdefMessage.GetRecords()[0].GetPayload());
+			Assert.Equal(new byte[] { 2, (byte)'e', (byte)'n' }.Concat(System.Text.Encoding.UTF8.GetBytes("héllo")), Ndef.Get(Tag.Create(id)).CachedNdefMessage.GetRecords()[0].GetPayload());
 			Rfid.Js("FSUtil.rfidPending", "true");
-			Assert.NotNull(Tap(id, "page: rfidReadNdef(\"hello\");"));
+			Assert.NotNull(Tap(id, "page: rfidReadNdef(\"héllo\");"));
 		}
 
 		// Hold: even an unrequested tap is read, to fs_tag.rfidRead, and the tag stays open.

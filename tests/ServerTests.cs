@@ -171,10 +171,10 @@ namespace Fish.Tests
 		{
 			int from = AndroidHost.OutputCount;
 			Page("FSRemote.queueTransaction", "{\"command\":\"record_visit\",\"arguments\":{\"tag\":\"A1\"}}");
-			Page("FSRemote.queueTransaction", "callback: gotVisit;{\"command\":\"get_visit\",\"arguments\":{}}");
+			Page("FSRemote.queueTransaction", "callback: gotVisit;{\"command\":\"get_visit\",\"arguments\":{\"note\":\"a;é\"}}");
 			Assert.NotNull(AndroidHost.WaitForOutput(from, "page: gotVisit({\"result\":{\"success\":\"true\"}});"));
 			Assert.Equal(new[] { "record_visit", "get_visit" }, Commands());
-			lock (Backend.Received) Assert.Equal("{\"command\":\"get_visit\",\"arguments\":{}}", Backend.Received[1].Body);
+			lock (Backend.Received) Assert.Equal("{\"command\":\"get_visit\",\"arguments\":{\"note\":\"a;é\"}}", Backend.Received[1].Body);
 			Wait(() => Queued().Length == 0);
 		}
 
@@ -295,12 +295,12 @@ namespace Fish.Tests
 		[Fact]
 		public void IntegrationRequestsReachTheirUrlWithMethodAndHeaderInTurn()
 		{
-			Page("FSRemote.queueIntegrationTransaction", "{\"type\":\"PUT\",\"url\":\"127.0.0.1:" + port + "/integrate\",\"data\":\"name=fish\",\"header\":\"text/plain\",\"timeout\":\"5000\"}");
+			Page("FSRemote.queueIntegrationTransaction", "{\"type\":\"PUT\",\"url\":\"127.0.0.1:" + port + "/integrate\",\"data\":\"name=fïsh\",\"header\":\"text/plain\",\"timeout\":\"5000\"}");
 			Page("FSRemote.queueIntegrationTransaction", "{\"type\":\"\",\"url\":\"http://127.0.0.1:" + port + "/second\",\"data\":\"{}\",\"header\":\"\",\"timeout\":\"0\"}");
 			Wait(() => Commands().Length == 2 && Queued().Length == 0);
 			lock (Backend.Received) {
 				Backend.Request first = Backend.Received[0], second = Backend.Received[1];
-				Assert.Equal(new[] { "PUT", "/integrate", "text/plain", "name=fish" }, new[] { first.Method, first.Path, first.ContentType, first.Body });
+				Assert.Equal(new[] { "PUT", "/integrate", "text/plain", "name=fïsh" }, new[] { first.Method, first.Path, first.ContentType, first.Body });
 				Assert.Equal(new[] { "POST", "/second", "application/json" }, new[] { second.Method, second.Path, second.ContentType });
 			}
 		}

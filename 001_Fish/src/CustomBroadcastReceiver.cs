@@ -116,6 +116,10 @@ namespace Fish
 			{
 				FSUtil.FSLog(UsbCommunication.TAG, "USB detached");
 
+				// Another device going, such as the camera, leaves a connected reader as it is.
+				UsbDevice reader = instance.mUsbCommunication.getUsbDevice();
+				if (reader != null && !reader.Equals(intent.GetParcelableExtra(UsbManager.ExtraDevice)))
+					return;
 
 				if(instance.foundDevice)
 				{
@@ -126,7 +130,7 @@ namespace Fish
 					instance.sendDataPacket("disconnected at version: " + instance.version);
 				}
 
-				// Reset runs on every detach, whether or not the reader was found.
+				// Reset runs on every other detach, whether or not the reader was found.
 				instance.resetReaderConnectedFlags();
 			}
 			else if (instance != null && instance.ACTION_USB_PERMISSION.Equals(action))

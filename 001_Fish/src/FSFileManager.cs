@@ -144,6 +144,7 @@ namespace Fish
 			lock (transLock)
 			{
 				stopInsertion = false;
+				stopIntegrationInsertion = false;
 				
 				_integrationTransactions = new string[TransMax];
 				
@@ -214,9 +215,10 @@ namespace Fish
 					{
 						_integrationTransactions[index] = formFiles[i];
 						index++;
-						if (index > (TransMax))
+						// As above, one slot stays null to mark the end of the ring.
+						if (index > TransMax - 2)
 						{
-							stopInsertion = true;
+							stopIntegrationInsertion = true;
 							break;
 						}
 					}
@@ -247,12 +249,13 @@ namespace Fish
 				if (_transactions[TransIndex] == null)
 					return 0;
 				
-				// Otherwise the count is the gap between the read and insert indices.
-				if (TransIndex <= TransIndexInsert)
+				// Otherwise the count is the gap between the read and insert indices, going round
+				// the end of the ring when the insert index has wrapped.
+				if (TransIndex < TransIndexInsert)
 				{
 					return TransIndexInsert - TransIndex;
 				}
-				return (TransIndex - TransIndexInsert);
+				return (TransMax - TransIndex + TransIndexInsert);
 			}
 		}
 		
@@ -267,11 +270,11 @@ namespace Fish
 				if (_integrationTransactions[IntTransIndex] == null)
 					return 0;
 				
-				if (IntTransIndex <= IntTransIndexInsert)
+				if (IntTransIndex < IntTransIndexInsert)
 				{
 					return IntTransIndexInsert - IntTransIndex;
 				}
-				return (IntTransIndex - IntTransIndexInsert);
+				return (TransMax - IntTransIndex + IntTransIndexInsert);
 			}
 		}
 

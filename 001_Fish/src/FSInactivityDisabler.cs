@@ -647,6 +647,8 @@ namespace Fish
 
 		void createTag(Android.Content.Intent intent )
 		{
+			// A tap whose tag or id cannot be read leaves no id, not the last tag's.
+			tagId = "";
 			try {
 				tag = (Tag)intent.GetParcelableExtra(NfcAdapter.ExtraTag);
 				if (tag != null)
@@ -665,7 +667,9 @@ namespace Fish
                 
                     mClassic = NfcV.Get(tag);
 				}
-			} catch {}
+			} catch (System.Exception e) {
+				FSUtil.FSLog("tag", "createTag error: " + e.ToString());
+			}
 		}
 
 		
@@ -718,10 +722,8 @@ namespace Fish
                 NdefRecord fullRecord = msg.GetRecords()[0];
                 FSUtil.FSLog("tag", "after GetRecprds");
                 byte[] payload = fullRecord.GetPayload();
-                byte[] inUTF8 = System.Text.Encoding.Convert(
-                    System.Text.Encoding.GetEncoding("iso-8859-1"),
-                    System.Text.Encoding.UTF8,
-                    payload);
+                // createRecord writes the text as UTF-8, so the payload is read as it is.
+                byte[] inUTF8 = payload;
                 FSUtil.FSLog("tag", "after iso");
                 char[] str = System.Text.Encoding.UTF8.GetChars(inUTF8, 0, inUTF8.Length);
                 char[] str2 = new char[str.Length - 3];
@@ -750,10 +752,11 @@ namespace Fish
 			bool bRetVal = false;
 			NdefRecord[] records = { createRecord(data) };
 			NdefMessage message = new NdefMessage(records);
+			Ndef ndef = null;
 			try
 			{
 				Tag _tag = (Tag)_intent.GetParcelableExtra(NfcAdapter.ExtraTag);
-				Ndef ndef = Ndef.Get(_tag);
+				ndef = Ndef.Get(_tag);
 				ndef.Connect();
                 FSUtil.FSLog("tag", "writing isWritable: " + ndef.IsWritable.ToString ());
 				ndef.WriteNdefMessage(message);
@@ -764,6 +767,12 @@ namespace Fish
 				bRetVal = false;
 				writeTagError = e.ToString();
 			}
+			try
+			{
+				if (ndef != null)
+					ndef.Close();
+			}
+			catch { }
 			return bRetVal;
         }
 
@@ -869,8 +878,12 @@ namespace Fish
                 mClassic.Connect();
 
                 byte[] cmd;
-                // command
-                cmd = new byte[] { 0x40, 0x02 };
+                // command: stay quiet is sent addressed (flag 0x20), with the tag's id after it
+                byte[] uid = StringToByteArray(id);
+                cmd = new byte[2 + uid.Length];
+                cmd[0] = 0x60;
+                cmd[1] = 0x02;
+                System.Array.Copy(uid, 0, cmd, 2, uid.Length);
                 byte[] result = null;
                 try
                 {

@@ -109,11 +109,12 @@ namespace Fish
         }
 
         /// <summary>
-        /// Only the send timer is stopped. Both handlers return at once while instance is null.
+        /// Both timers are stopped, so a later GetInstance starts the only ones that run.
         /// </summary>
         public static void reset()
         {
             instance._timer.Stop();
+            instance._timer_simple.Stop();
             instance = null;
         }
 
@@ -704,8 +705,9 @@ namespace Fish
                             sendtimeout = 120000;
                         else sendtimeout = 90000;
                         // A callback entry has the form "callback: name;payload". After the prefix
-                        // is removed, th[0] is the script function name and only th[1] is sent.
-                        string[] th = _compressedCommand.Split(';');
+                        // is removed, th[0] is the script function name and th[1], the whole rest
+                        // with any further ';', is sent.
+                        string[] th = _compressedCommand.Split(new char[] { ';' }, 2);
                         bool hasCallback = false;
 
                         if (th[0].Contains("callback: "))
@@ -951,7 +953,7 @@ namespace Fish
 
             try
             {
-                t = System.Text.Encoding.ASCII.GetBytes(command);
+                t = System.Text.Encoding.UTF8.GetBytes(command);
 
                 if (lastUrl != inst.HostUrl)
                 {
@@ -967,19 +969,14 @@ namespace Fish
                 if (timeout != 0)
                     req.Timeout = timeout;
 
-                Stream os = req.GetRequestStream();
-                os.Write(t, 0, t.Length);
-                os.Close();
+                using (Stream os = req.GetRequestStream())
+                    os.Write(t, 0, t.Length);
 
                 FSUtil.FSLog("sendTransaction", command);
 
-                System.Net.WebResponse resp = req.GetResponse();
-                os = resp.GetResponseStream();
-                StreamReader sr = new StreamReader(os);
-                responseString = sr.ReadToEnd();
-                sr.Close();
-                os.Close();
-                resp.Close();
+                using (System.Net.WebResponse resp = req.GetResponse())
+                using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
+                    responseString = sr.ReadToEnd();
 
                 if (!FSUtil.transactionEncryption)
                     FSUtil.FSLog("sendTransaction response", responseString);
@@ -1083,7 +1080,7 @@ namespace Fish
 
             try
             {
-                t = System.Text.Encoding.ASCII.GetBytes(data);
+                t = System.Text.Encoding.UTF8.GetBytes(data);
 
                 if (header == "") client.Headers.Add("Content-Type", "application/json");
                 else client.Headers.Add("Content-Type", header);

@@ -130,6 +130,8 @@ public class KioskReader
     public static void stopSimulation()
     {
         simulationStart = false;
+        // As when the simulation ends by itself, its long-reach tags stop being reported.
+        simActiveLongTags.Clear();
         FSUtil.FSLog("KioskReader", "simulation stop...");
     }
 
@@ -252,15 +254,14 @@ public class KioskReader
                     {
                         foreach (String item in messages)
 					    {
-                            if(item == "") continue;
-                            // The last non-empty item is taken to be the partial tail; empty items
-                            // are skipped before the counter is incremented, so they never count
-                            // toward it.
+                            // The last item is the partial tail. Empty items (blank lines) count
+                            // toward it too, so it is found by its position.
                             if(++i >= messages.Length)
                             {
                                 rawMessageString = item;
                                 break;
                             }
+                            if(item == "") continue;
                             messageStaged += item;
                             messageStaged += "-n-";
                         }                        
@@ -288,6 +289,9 @@ public class KioskReader
                         }
                      }
                   
+                    // Outside zone management no batch goes to the page, so an ACK releases the
+                    // next sequenced command here.
+                    if (!FSUtil.zoneManagement && message2.Contains("ACK")) sequencedCommandOutstanding = 0;
                     if (message2.Contains("HEARTBEAT")) heartbeatCount++;
                     else if (!message2.Contains("GET BAT") && !message2.Contains("TEMP")) nonheart++;
                     string[] temp = message2.Split(new char[] { '[' });
@@ -588,11 +592,10 @@ public class KioskReader
         int maxInt = Convert.ToInt32((String)simulation[max]);
         // Random.Next treats max as exclusive, and throws when min is greater than max.
         int randVal = simRandom.Next(minInt, maxInt);
-        int padCount=24 - baseId.Length;
+        int padCount=24 - ((String)simulation[baseId]).Length;
         
-        // The random value is printed as uppercase hex, zero-padded to 24 minus the length of the
-        // key name. For "baseShortReach" (14 characters) that gives 10 digits, not 24 minus the
-        // length of the base id value itself.
+        // The random value is printed as uppercase hex, zero-padded so that the base id value and
+        // it make 24 characters.
         return (String)simulation[baseId] + randVal.ToString("X" + padCount.ToString());
     }
     
@@ -762,6 +765,8 @@ public class KioskReader
             processRadError++;
             foundTag = false;
             waitingForRW = false;
+            blockIndex = 0;
+            blockStrMulti = "";
             FSUtil.rfidFinished(lastTag, "failure");
             
         }
@@ -785,6 +790,9 @@ public class KioskReader
                         // "04=11223344,05=..." that is "04", and a read failure reports "04=".
                         string TempBlock = blocks;
                         if(blocks.Contains("=")) TempBlock = blocks.Split('=')[0];
+                        // The sequence ends here, so the next one starts at its first block.
+                        blockIndex = 0;
+                        blockStrMulti = "";
                         
                         if(FSUtil.rfidMode == "read")
                         {
@@ -921,6 +929,8 @@ public class KioskReader
                     else{
                             foundTag = false;
                             waitingForRW = false;
+                            blockIndex = 0;
+                            blockStrMulti = "";
                             FSUtil.FSLog("write", "failed");
                             FSUtil.rfidFinished(lastTag, "failure");
                         }

@@ -471,7 +471,7 @@ namespace Fish
                 {
                     // A missing result or a false flag triggers hardRestart, which reloads the
                     // start page.
-                    bool fileSuccess = data.GetBooleanExtra("pictureTaken", false);
+                    bool fileSuccess = data != null && data.GetBooleanExtra("pictureTaken", false);
                     FSUtil.FSLog("pictureTaken", fileSuccess.ToString());
                     if (fileSuccess)
                         FSUtil.afterPictureTaken();
@@ -481,7 +481,7 @@ namespace Fish
 
                 if (requestCode == FSActivityRequestVideo)
                 {
-                    bool fileSuccess = data.GetBooleanExtra("videoTaken", false);
+                    bool fileSuccess = data != null && data.GetBooleanExtra("videoTaken", false);
                     FSUtil.FSLog("videoTaken", fileSuccess.ToString());
                     if (fileSuccess)
                         FSUtil.afterVideoTaken();
@@ -883,7 +883,7 @@ namespace Fish
 
         public static void setFBViewBackCount(int num)
         {
-			FacebookView.backCount = 0;
+			FacebookView.backCount = num;
         }
 
         public static void rfidSocketCommand(string cmd)
@@ -920,15 +920,20 @@ namespace Fish
         {
             try
             {
-                System.Diagnostics.Process p = new System.Diagnostics.Process();
-                p.StartInfo.UseShellExecute = false;
-                p.StartInfo.RedirectStandardOutput = true;
-                p.StartInfo.FileName = fileName;
-                p.Start();
-                p.WaitForExit();
+                using (System.Diagnostics.Process p = new System.Diagnostics.Process())
+                {
+                    p.StartInfo.UseShellExecute = false;
+                    p.StartInfo.RedirectStandardOutput = true;
+                    p.StartInfo.FileName = fileName;
+                    p.StartInfo.Arguments = arguments;
+                    p.Start();
 
-                string output = p.StandardOutput.ReadToEnd();
-                FSUtil.FSLog("runShellCommand " + fileName + " " + arguments, output);
+                    // The output is read before the wait, so a child that fills the pipe is not left
+                    // blocked while this waits for it to exit.
+                    string output = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                    FSUtil.FSLog("runShellCommand " + fileName + " " + arguments, output);
+                }
             }
             catch (Exception e)
             {
@@ -986,15 +991,17 @@ namespace Fish
         // returns "", and on any failure "error".
         public static String getLastPictureFromCameraUSB(String fullPath, String name)
         {
+            MtpDevice del = null;
+            UsbDeviceConnection connection = null;
             try
             {
                 String path = "";
 
                 UsbDevice cameraDevice = MainClass.cameraDevice;
                 MiniMe mServer = MiniMe.GetInstance();
-                MtpDevice del = new MtpDevice(cameraDevice);
+                del = new MtpDevice(cameraDevice);
 
-                UsbDeviceConnection connection = mServer.mManager.OpenDevice(cameraDevice);
+                connection = mServer.mManager.OpenDevice(cameraDevice);
                 FSUtil.FSLog("connection", connection.ToString());
 
                 bool r1 = del.Open(connection);
@@ -1033,6 +1040,11 @@ namespace Fish
             catch (Exception e)
             {
                 FSUtil.FSLog("getLastPictureFromCameraUSB error", e.ToString());
+                // The camera is let go on a failure too, so it is not left claimed.
+                if (del != null)
+                    del.Close();
+                if (connection != null)
+                    connection.Close();
                 return "error";
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
+using System.Text.RegularExpressions;
 using Android.OS;
 using Android.Runtime;
 using Android.Widget;
@@ -525,7 +526,8 @@ namespace Fish
         /// <summary>
         /// Input is "N=hex,N=hex". Data for caller block N is cut into 4-char words written to word
         /// addresses 2N, 2N+1 and so on. For example, 37=7b2273002222 writes 74=7b22, 75=7300,
-        /// 76=2222. An entry without '=' or with a non-numeric N makes the call return false.
+        /// 76=2222. Where a block's data runs into the next block given, that block's own data is
+        /// written there. An entry without '=' or with a non-numeric N makes the call return false.
         /// </summary>
         public bool writeBlocks(String passedBlocks)
         {
@@ -551,10 +553,9 @@ namespace Fish
                         int newBlockInt = Java.Lang.Integer.ParseInt(blockNumStr) * 2;
                         foreach (string newBlockStr in newBlocksArray)
                         {
-                            // Add throws on a repeated word address. For example, 37 and 38 with
-                            // 16 chars each both reach word 76, so the call returns false before
-                            // anything is written.
-                            dict.Add(newBlockInt + "", newBlockStr);
+                            // A repeated word address keeps the later block's word. For example,
+                            // 37 and 38 with 16 chars each both reach word 76, which gets 38's.
+                            dict[newBlockInt + ""] = newBlockStr;
                             newBlockInt += 1;
                         }
                     }
@@ -576,10 +577,10 @@ namespace Fish
 
                 }
                 String blockCheck = readBlocks(readBlockStr);
-                passedBlocks = passedBlocks.Replace(" ", "");
+                // readBlocks returns 8 uppercase hex chars a block with spaces removed, so the
+                // request is put in the same form to match.
+                passedBlocks = Regex.Replace(passedBlocks.Replace(" ", "").ToUpper(), "=(\\w{8})\\w*", "=$1");
                 FSUtil.FSLog("blockCheck", blockCheck);
-                // Exact, case-sensitive match. readBlocks returns uppercase hex with spaces
-                // removed, so passedBlocks must use the same form to match.
                 if (blockCheck.Equals(passedBlocks))
                     return true;
                 else

@@ -75,13 +75,14 @@ namespace Fish
 		public void sendDataPacket(string sendStr)
 		{
 			try{
-				// A new socket is created for every packet and is not closed here.
+				// A new socket is created for every packet and closed once it is sent.
 				Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 				IPAddress broadcast = IPAddress.Parse(IPAddress.Loopback.ToString());
 
 				IPEndPoint ep = new IPEndPoint(broadcast, 11000);
 				byte[] sendBytes = Encoding.ASCII.GetBytes(sendStr);
 				socket.SendTo(sendBytes,ep);
+				socket.Close();
 				FSUtil.FSLog("sendDataPacket",sendStr);
 			}catch(Exception e)
 			{

@@ -51,7 +51,7 @@ namespace Fish
 				FSUtil.FSLog(UsbCommunication.TAG, "TX: " + strCmd(mFinalCmd));
 			} 
 			catch (Exception ex) {
-				FSUtil.FSLog ("composeCmd error", "");
+				FSUtil.FSLog ("composeCmd error", ex.ToString ());
 				FSUtil.FSLog ("composeCmd error", mCmdHead + " " + mParam.Count);
 			}
 

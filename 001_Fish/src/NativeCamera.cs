@@ -117,7 +117,8 @@ namespace Fish
 		{
 			Bitmap ImageBitmap = BitmapFactory.DecodeFile(FSUtil.files.DefaultRoot+buttonPath);
 			if (ImageBitmap == null)
-				ImageBitmap = BitmapFactory.DecodeStream (Assets.Open ("common/" + buttonPath));
+				using (Stream asset = Assets.Open ("common/" + buttonPath))
+					ImageBitmap = BitmapFactory.DecodeStream (asset);
 
 			if (ImageBitmap == null) {
 				FSUtil.FSLog ("setButtonImage error opening", buttonPath);
@@ -149,7 +150,8 @@ namespace Fish
 
 			Bitmap ImageBitmap = BitmapFactory.DecodeFile(FSUtil.files.DefaultRoot+buttonPath);
 			if (ImageBitmap == null)
-				ImageBitmap = BitmapFactory.DecodeStream (Assets.Open ("common/" + buttonPath));
+				using (Stream asset = Assets.Open ("common/" + buttonPath))
+					ImageBitmap = BitmapFactory.DecodeStream (asset);
 
 			if (ImageBitmap == null) {
 				FSUtil.FSLog ("setButtonImage error opening", buttonPath);
@@ -176,8 +178,12 @@ namespace Fish
 			overlayImg.DrawingCacheEnabled = true;
 		}
 		public void takePic(){
-			if (mCamera == null)
+			// A capture that cannot start leaves the button ready for another try.
+			ImageButton takePictureButton = (ImageButton)FindViewById (Resource.Id.BtnTakePicture);
+			if (mCamera == null) {
+				takePictureButton.Clickable = true;
 				return;
+			}
 
 			var device_model = Build.Device;
 			var isNexus7 = false;
@@ -200,13 +206,15 @@ namespace Fish
 
 			try {
 				mCamera.TakePicture (this, null, this);
-			} catch {
+			} catch (Exception e) {
+				FSUtil.FSLog ("takePic error", e.ToString ());
+				takePictureButton.Clickable = true;
 			}
 		}
 	
 		/// <summary>
-		/// The activity finishes only after a successful write; on a failure it stays open, and the
-		/// result extras are not applied.
+		/// The activity finishes with the "pictureTaken" extra: true after a successful write, false
+		/// on a failure.
 		/// </summary>
 		public void OnPictureTaken(byte[] data, Android.Hardware.Camera camera)
 		{
@@ -225,11 +233,12 @@ namespace Fish
 					string camFile = path + FSUtil.newPictureName;
 
 					outStream = new Java.IO.FileOutputStream(camFile);
-					outStream.Write(data);
-					outStream.Close();
+					try {
+						outStream.Write(data);
+					} finally {
+						outStream.Close();
+					}
 					intent.PutExtra("pictureTaken", true);
-					this.SetResult(Android.App.Result.Canceled, intent);
-					this.Finish();
 				}
 				catch(Java.IO.FileNotFoundException e)
 				{
@@ -246,6 +255,8 @@ namespace Fish
 			{
 				intent.PutExtra("pictureTaken", false);
 			}
+			this.SetResult(Android.App.Result.Canceled, intent);
+			this.Finish();
 		}
 		
 		protected override void OnResume()

@@ -283,6 +283,9 @@ namespace Fish
 
                 try
                 {
+                    // The preview size can only change while the preview is stopped; it is
+                    // started again at the end.
+                    mCamera.StopPreview();
                     mCamera.SetParameters(parameters);
                 }
                 catch (Exception e)
@@ -329,13 +332,13 @@ namespace Fish
                     parameters.FlashMode = "auto";
 
                 IList<String> supportedFocusModes = parameters.SupportedFocusModes;              
-                // When "auto" is supported, the mode set is "continuous-picture", not "auto"; with
-                // neither supported, the focus mode stays unchanged. SupportedFocusModes is not
-                // null-checked here, unlike the flash modes.
-                if (supportedFocusModes.Contains("auto"))
+                // "continuous-picture" is preferred, then "auto"; with neither supported, the focus
+                // mode stays unchanged. SupportedFocusModes is not null-checked here, unlike the
+                // flash modes.
+                if (supportedFocusModes.Contains("continuous-picture"))
                     parameters.FocusMode = "continuous-picture";
-                else if (supportedFocusModes.Contains("continuous-picture"))
-                    parameters.FocusMode = "continuous-picture";
+                else if (supportedFocusModes.Contains("auto"))
+                    parameters.FocusMode = "auto";
                 try
                 {
                     mCamera.SetParameters(parameters);
@@ -401,9 +404,8 @@ namespace Fish
         public static void bitmapToFile(Android.Graphics.Bitmap b1)
         {
             // actual image saving to file in Android phone
-            System.IO.FileStream fs = new System.IO.FileStream("/mnt/sdcard/b1Test.jpg", System.IO.FileMode.OpenOrCreate);
-            // Quality 100 is the maximum for JPEG compression; OpenOrCreate does not truncate, so
-            // a shorter image can leave old bytes at the end of an existing file.
+            System.IO.FileStream fs = new System.IO.FileStream("/mnt/sdcard/b1Test.jpg", System.IO.FileMode.Create);
+            // Quality 100 is the maximum for JPEG compression; Create truncates an existing file.
             b1.Compress(Android.Graphics.Bitmap.CompressFormat.Jpeg, 100, fs);
 
             fs.Close();

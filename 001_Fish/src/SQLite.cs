@@ -47,20 +47,22 @@ namespace Fish {
 		public string runQuery(string sql){
 			FSUtil.FSLog ("runQuery", sql);
 			// Requires a successful openDB first; the connection is opened and closed around each
-			// query.
+			// query, a failed one too.
 			conn.Open ();
-			SqliteDataAdapter adapter = new SqliteDataAdapter (sql,conn);
-			DataTable dataTable = new DataTable ();
-			adapter.AcceptChangesDuringFill = false;
-			adapter.Fill (dataTable);
-			string output = dataTableToJson (dataTable).ToString ();
-			FSUtil.FSLog ("runQuery", "end");
-			adapter = null;
-			dataTable.Clear ();
-			dataTable = null;
-
-			conn.Close ();
-			return output;
+			try {
+				SqliteDataAdapter adapter = new SqliteDataAdapter (sql,conn);
+				DataTable dataTable = new DataTable ();
+				adapter.AcceptChangesDuringFill = false;
+				adapter.Fill (dataTable);
+				string output = dataTableToJson (dataTable).ToString ();
+				FSUtil.FSLog ("runQuery", "end");
+				adapter = null;
+				dataTable.Clear ();
+				dataTable = null;
+				return output;
+			} finally {
+				conn.Close ();
+			}
 		}
 
 		public JArray dataTableToJson(System.Data.DataTable dt){

@@ -62,6 +62,8 @@ namespace Fish
                 // claimed, so at most one connection is held at a time.
                 if (mDeviceConnection != null)
                 {
+                    // The old device's reader thread goes with it; a new one starts below.
+                    stopThread();
                     if (mInterface != null)
                     {
                         mDeviceConnection.ReleaseInterface(mInterface); // release
@@ -84,9 +86,6 @@ namespace Fish
                     if (connection.ClaimInterface(intf, true))
                     {
                         if (DEBUG) FSUtil.FSLog(TAG, "claim interface succeeded");
-                        mDevice = device;
-                        mInterface = intf;
-                        mDeviceConnection = connection;
                         UsbEndpoint epOut = null;
                         UsbEndpoint epIn = null;
                         for (int i = 0; i < intf.EndpointCount; i++)
@@ -100,10 +99,16 @@ namespace Fish
                         if (epOut == null || epIn == null)
                         {
                             FSUtil.FSLog(TAG, "not all endpoints found");
-                            // Returns false with the connection and interface still stored, and no
-                            // thread started.
+                            // Returns false with the interface released and the connection closed,
+                            // and no thread started.
+                            connection.ReleaseInterface(intf);
+                            connection.Close();
                             return false;
                         }
+
+                        mDevice = device;
+                        mInterface = intf;
+                        mDeviceConnection = connection;
 
                         mEndpointOut = epOut; // Host->Device (Send Cmd)
                         mEndpointIn = epIn; // Device->Host (Response Data)
@@ -126,10 +131,16 @@ namespace Fish
             }
             else
             {
-                // A null device means disconnect: the thread is stopped and the static state is
-                // dropped without closing the connection.
+                // A null device means disconnect: the thread is stopped, the interface released
+                // and the connection closed.
                 clearBuffer();
                 stopThread();
+                if (mDeviceConnection != null)
+                {
+                    if (mInterface != null)
+                        mDeviceConnection.ReleaseInterface(mInterface);
+                    mDeviceConnection.Close();
+                }
                 mDeviceConnection = null;
                 mInterface = null;
                 mDevice = null;
@@ -179,24 +190,29 @@ namespace Fish
                 return null;
             }
 
-                // The request is only queued here; the bytes read come from the buffer's backing
-                // array, which may still hold the previous data if the transfer has not completed.
+                // The buffer holds the reply only once the transfer has completed: the reader
+                // thread's RequestWait returns the request and clears the flag, about 200 ms at
+                // most, as in checkStatus.
+                threadRequestUsb = true;
                 bool queueResult = request.Queue(mDataBuffer, DATA_LENGTH);
             if (DEBUG) FSUtil.FSLog("getResponse", "queueResult: " + queueResult);
+                for (int j = 0; queueResult && threadRequestUsb && j < 20; j++)
+                    System.Threading.Thread.Sleep(10);
 
                 if (mDataBuffer.HasArray)
                 {
                     if (DEBUG) FSUtil.FSLog(TAG, "buffer have data");
                     const string classRef = "java/nio/ByteBuffer";
                     // Reads the backing byte array of the Java buffer through JNI and copies it
-                    // into a managed array. The local reference is deleted afterwards to avoid
-                    // leaking JNI references.
+                    // into a managed array. The class's global reference and the array's local
+                    // reference are deleted afterwards to avoid leaking JNI references.
                     var jniClass = global::Android.Runtime.JNIEnv.FindClass(classRef);
                     var methodId = global::Android.Runtime.JNIEnv.GetMethodID(jniClass, "array", "()[B");
                     var jniResponse = global::Android.Runtime.JNIEnv.CallObjectMethod(mDataBuffer.Handle, methodId);
 
                     var response = global::Android.Runtime.JNIEnv.GetArray<byte>(jniResponse);
                     global::Android.Runtime.JNIEnv.DeleteLocalRef(jniResponse);
+                    global::Android.Runtime.JNIEnv.DeleteGlobalRef(jniClass);
 
                     return response;
                 }
@@ -251,8 +267,9 @@ namespace Fish
             mStop = true; // stopThread -> End
             try
             {
-                // Need to force close
-                mThread.Abort();
+                // Need to force close; there is no thread before the first device.
+                if (mThread != null)
+                    mThread.Abort();
             }
             catch (Java.Lang.Exception ie)
             {

@@ -75,15 +75,26 @@ namespace Fish
 
 		
 		
-			// The camera is opened here, once per activity, and released only by stopVideo.
+			// The camera is opened here, once per activity, and released by stopVideo, or by
+			// OnDestroy when the activity is left without one.
 			camera = Android.Hardware.Camera.Open();
 
 			ISurfaceHolder sh = sv.Holder;
 			sh.AddCallback (this);
 			sh.SetType (SurfaceType.PushBuffers);
 		}
+		protected override void OnDestroy ()
+		{
+			base.OnDestroy ();
+			// Leaving without stopping a recording stops it; either way the camera is let go for
+			// other apps.
+			if (running)
+				stopVideo ();
+			camera.Release ();
+		}
+
 		/// <summary>
-		/// One button toggles recording on and off; any exception is swallowed.
+		/// One button toggles recording on and off; any exception is logged.
 		/// </summary>
 		void HandleBtnToggleClick (object sender, EventArgs e)
 		{
@@ -95,7 +106,8 @@ namespace Fish
 					startVideo ();
 
 			}
-			} catch {
+			} catch (Exception ex) {
+				FSUtil.FSLog ("videoRecorder toggle error", ex.ToString ());
 			}
 		}
 
@@ -141,7 +153,8 @@ namespace Fish
 			// "common/".
 			Bitmap ImageBitmap = BitmapFactory.DecodeFile(FSUtil.files.DefaultRoot+buttonPath);
 			if (ImageBitmap == null)
-				ImageBitmap = BitmapFactory.DecodeStream (Assets.Open ("common/" + buttonPath));
+				using (System.IO.Stream asset = Assets.Open ("common/" + buttonPath))
+					ImageBitmap = BitmapFactory.DecodeStream (asset);
 
 			Matrix matrix = new Matrix();
 		 
@@ -169,9 +182,9 @@ namespace Fish
 				try {
 					
 					// The FPS range is given in thousandths of a frame per second, so 30 becomes
-					// 30000.
+					// 30000; the preview frame rate is in frames per second.
 					int fr = (FSUtil.videoEncodingFrameRate*1000);
-					paras.PreviewFrameRate = fr;
+					paras.PreviewFrameRate = FSUtil.videoEncodingFrameRate;
 					paras.SetPreviewFpsRange(fr,fr);
 						camera.SetParameters(paras);
 					}catch(Exception e){
@@ -196,8 +209,11 @@ namespace Fish
 				mediaRecorder.SetAudioSamplingRate(44100);
 					
 					try{
-						// If the device rejects the wanted size, the closest supported preview
-						// size is used instead.
+						// SetVideoSize takes any size, and one the camera does not support only
+						// fails at Start, so unless the wanted size is the closest supported
+						// preview size, that size is used instead.
+						if (optimalSize.Width != wantedWidth || optimalSize.Height != wantedHeight)
+							throw new Java.Lang.Exception ("video size not supported");
 						mediaRecorder.SetVideoSize(wantedWidth, wantedHeight);
 						FSUtil.FSLog("wantedSize success","");
 					}catch{
@@ -217,6 +233,11 @@ namespace Fish
 					mediaRecorder.Start();
 			}catch(Exception ex) {
 					Android.Util.Log.Error("Record Video", ex.Message);
+					// A recording that cannot start ends as a failed one: the recorder and the
+					// camera are let go, and the page is told.
+					if (mediaRecorder != null)
+						mediaRecorder.Release ();
+					stopVideo ();
 			}
 		}
 
@@ -298,6 +319,7 @@ namespace Fish
 			para = camera.GetParameters();
 
 				para.SetPreviewSize(wantedWidth, wantedHeight);
+				camera.SetParameters(para);
 			}catch(Exception e) {
 				FSUtil.FSLog("surfaceChanged startingPreview error",e.ToString());
 			}
@@ -305,7 +327,7 @@ namespace Fish
 			Android.Hardware.Camera.Parameters cp = camera.GetParameters();
 			try {
 				int fr = (FSUtil.videoEncodingFrameRate*1000);
-				cp.PreviewFrameRate = fr;
+				cp.PreviewFrameRate = FSUtil.videoEncodingFrameRate;
 				cp.SetPreviewFpsRange(fr,fr);
 				camera.SetParameters(cp);
 			}catch(Exception e){

@@ -61,7 +61,8 @@ namespace Android.Hardware
 			if (!p.SupportedPictureSizes.Contains(p.PictureSize) || !p.SupportedPreviewSizes.Contains(p.PreviewSize)
 				|| p.JpegQuality < 1 || p.JpegQuality > 100
 				|| (p.FocusMode != null && !p.SupportedFocusModes.Contains(p.FocusMode))
-				|| (p.FlashMode != null && (p.SupportedFlashModes == null || !p.SupportedFlashModes.Contains(p.FlashMode))))
+				|| (p.FlashMode != null && (p.SupportedFlashModes == null || !p.SupportedFlashModes.Contains(p.FlashMode)))
+				|| (previewing && !p.PreviewSize.Equals(current.PreviewSize)))
 				throw new Java.Lang.Exception("setParameters failed");
 			current = p.Copy();
 		}
@@ -153,7 +154,7 @@ namespace Android.Hardware
 					? Sizes(2592, 1944, 2048, 1536, 1920, 1080, 1600, 1200, 1280, 960, 1280, 720, 1024, 768, 800, 600, 640, 480)
 					: Sizes(1280, 960, 1280, 720, 640, 480);
 				SupportedPreviewSizes = Sizes(1920, 1080, 1280, 720, 960, 720, 800, 480, 640, 480, 352, 288, 320, 240);
-				SupportedFocusModes = cameraId == 0 ? new List<string> { "auto", "continuous-picture", "continuous-video", "infinity" } : new List<string> { "fixed" };
+				SupportedFocusModes = cameraId == 0 ? new List<string> { "auto", "continuous-picture", "continuous-video", "infinity" } : new List<string> { "fixed", "auto" };
 				SupportedFlashModes = cameraId == 0 ? new List<string> { "off", "auto", "on" } : null;
 				PictureSize = SupportedPictureSizes[0];
 				PreviewSize = new Size(640, 480);
@@ -389,7 +390,9 @@ namespace Android.Hardware.Usb
 						return null;
 					Monitor.Wait(completed, 100);
 				}
-				return completed.Dequeue();
+				UsbRequest done = completed.Dequeue();
+				done.Reap();
+				return done;
 			}
 		}
 
@@ -416,23 +419,37 @@ namespace Android.Hardware.Usb
 			return connection.Usable;
 		}
 
-		// An IN request completes when the device has a reply: the buffer receives it (padded to
-		// length with zeros) and RequestWait returns the request.
+		Java.Nio.ByteBuffer buffer;
+		byte[] reply;
+		int length;
+
+		// An IN request completes when the device has a reply. As on Android for a buffer that is
+		// not direct, the buffer receives it (padded to length with zeros) only when RequestWait
+		// returns the request.
 		public bool Queue(Java.Nio.ByteBuffer buffer, int length)
 		{
 			if (connection == null || !connection.Usable)
 				return false;
 			if (Endpoint.Direction == UsbAddressing.In) {
-				byte[] r = connection.TakeReply();
-				if (r == null)
+				reply = connection.TakeReply();
+				if (reply == null)
 					return true;
-				byte[] data = buffer.Array();
-				int n = Math.Min(length, data.Length);
-				Array.Clear(data, 0, n);
-				Array.Copy(r, data, Math.Min(n, r.Length));
+				this.buffer = buffer;
+				this.length = length;
 			}
 			connection.Complete(this);
 			return true;
+		}
+
+		internal void Reap()
+		{
+			if (reply == null)
+				return;
+			byte[] data = buffer.Array();
+			int n = Math.Min(length, data.Length);
+			Array.Clear(data, 0, n);
+			Array.Copy(reply, data, Math.Min(n, reply.Length));
+			reply = null;
 		}
 
 		public void Close() { connection = null; }

@@ -77,6 +77,8 @@ namespace Android.Media
 			Need(State.Prepared);
 			if (camera != null && !camera.unlocked)
 				throw new Java.Lang.Exception("start failed: camera is locked");
+			if (camera != null && !camera.GetParameters().SupportedPreviewSizes.Contains(new Android.Hardware.Camera.Size(width, height)))
+				throw new Java.Lang.Exception("start failed: the camera has no " + width + "x" + height);
 			started = DateTime.Now;
 			state = State.Recording;
 		}

@@ -145,7 +145,8 @@ namespace Android.Runtime
 			}
 		}
 
-		public static IntPtr FindClass(string classRef) { return Ref(classRef); }
+		// A new global reference each time, as on Android; DeleteGlobalRef lets it go.
+		public static IntPtr FindClass(string classRef) { return Java.Lang.Object.Register(classRef); }
 
 		public static IntPtr GetMethodID(IntPtr jclass, string name, string signature)
 		{
@@ -169,5 +170,6 @@ namespace Android.Runtime
 		}
 
 		public static void DeleteLocalRef(IntPtr jobject) { Java.Lang.Object.Forget(jobject); }
+		public static void DeleteGlobalRef(IntPtr jobject) { Java.Lang.Object.Forget(jobject); }
 	}
 }

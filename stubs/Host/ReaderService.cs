@@ -203,6 +203,8 @@ namespace Host
 					if (w.Length < 4 || !int.TryParse(w[2], NumberStyles.HexNumber, null, out block) || !int.TryParse(w[3], out count) || count < 1 || block + count > 256)
 						return line + ";NACK";
 					string tag = hfTags.FirstOrDefault();
+					// An HF tag holds 64 blocks; a block past them fails on the tag.
+					if (tag != null && block + count > 64) return line + (cmd == "HF RB" ? ";Failed Block Read" : ";Failed Block Write");
 					if (cmd == "HF RB")
 					{
 						if (tag == null) return line + ";No Tags";
@@ -219,10 +221,18 @@ namespace Host
 			}
 		}
 
-		static void Send(Client c, string text)
+		static void Send(Client c, string text, string end = "\n")
 		{
-			byte[] data = Encoding.UTF8.GetBytes(text + "\n");
+			byte[] data = Encoding.UTF8.GetBytes(text + end);
 			try { lock (c) c.Sock.Send(data); } catch (Exception) { }
+		}
+
+		/// <summary>Sends text to the app as it is, with no line end added (a line cut short).</summary>
+		public static void SendRaw(string text)
+		{
+			List<Client> all;
+			lock (clients) all = new List<Client>(clients);
+			foreach (Client c in all) Send(c, text, "");
 		}
 
 		// Heartbeats, UHF reports while in RFID AUTO, and the restart marker.
