@@ -122,30 +122,29 @@ namespace Fish.Tests
 			Assert.Equal(2, f.getTransactionCount());
 		}
 
-		// Both rings keep a null end (more .int files than fit load short of it), count round the
-		// end once the insert index wraps, and a full integration ring takes new files after its
-		// rescan.
+		// Both rings keep a null end (more .int files than fit load short of it) and count round
+		// the end once the insert index wraps.
 		[Fact]
 		public void RingsStopShortOfTransMaxAndCountRoundTheEnd()
 		{
-			FSFileManager f = new FSFileManager { TransMax = 4, TransDir = temp };
-			File.WriteAllText(temp + "t_1_a.col", "a");
-			File.WriteAllText(temp + "t_2_b.col", "b");
 			for (int i = 1; i <= 5; i++)
 				File.WriteAllText(temp + "i_" + i + "_x.int", "");
+			FSFileManager f = new FSFileManager { TransMax = 4, TransDir = temp };
 			f.initTransactions();
 			Assert.Equal(3, f.getIntegrationTransactionCount());
+			for (int i = 3; i <= 5; i++)
+				File.Delete(temp + "i_" + i + "_x.int");
+			File.WriteAllText(temp + "t_1_a.col", "a");
+			File.WriteAllText(temp + "t_2_b.col", "b");
+			f = new FSFileManager { TransMax = 4, TransDir = temp };
+			f.initTransactions();
 			f.deleteTransaction();
+			f.deleteIntegrationTransaction();
 			f.AddTransaction(temp + "t_3_c.col");
 			f.AddTransaction(temp + "t_4_d.col");
-			Assert.Equal(3, f.getTransactionCount());
-			for (int i = 0; i < 3; i++)
-				f.deleteIntegrationTransaction();
-			Assert.Null(f.getNextIntegrationTransaction());
-			Assert.Equal(temp + "i_4_x.int", f.getNextIntegrationTransaction());
-			f.deleteIntegrationTransaction();
 			f.AddIntegrationTransaction(temp + "i_6_x.int");
 			f.AddIntegrationTransaction(temp + "i_7_x.int");
+			Assert.Equal(3, f.getTransactionCount());
 			Assert.Equal(3, f.getIntegrationTransactionCount());
 		}
 

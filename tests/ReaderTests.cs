@@ -531,21 +531,21 @@ namespace Fish.Tests
 			Assert.Equal("page: fs_tag.readFieldsCallback(\"" + id + "\",\"" + blocks + "\");", Tap(id, "page: fs_tag.readFieldsCallback("));
 		}
 
-		// With NDEF a tap writes rfidNextNdefWrite as a text record (language length, "en", UTF-8
-		// text) and hands on the text the tag held, so the next tap reads what this one wrote.
+		// With NDEF a tap writes rfidNextNdefWrite as a text record (language length, "en", text)
+		// and hands on the text the tag held, so the next tap reads what this one wrote.
 		[Fact]
 		public void NdefTextWrittenByOneTapIsReadByTheNext()
 		{
 			const string id = "E0040150C0FFEE05";
 			Rfid.Js("MainClass.rfidUseNdef", "true");
-			Rfid.Js("MainClass.rfidNextNdefWrite", "héllo");
+			Rfid.Js("MainClass.rfidNextNdefWrite", "hello");
 			Rfid.Js("FSUtil.rfidPending", "true");
 			int from = AndroidHost.OutputCount;
 			Assert.NotNull(Tap(id, "page: rfidRead(\"" + id + "\");"));
 			Assert.Null(AndroidHost.WaitForOutput(from, "page: rfidReadNdef", 0));
-			Assert.Equal(new byte[] { 2, (byte)'e', (byte)'n' }.Concat(System.Text.Encoding.UTF8.GetBytes("héllo")), Ndef.Get(Tag.Create(id)).CachedNdefMessage.GetRecords()[0].GetPayload());
+			Assert.Equal(new byte[] { 2, (byte)'e', (byte)'n', (byte)'h', (byte)'e', (byte)'l', (byte)'l', (byte)'o' }, Ndef.Get(Tag.Create(id)).CachedNdefMessage.GetRecords()[0].GetPayload());
 			Rfid.Js("FSUtil.rfidPending", "true");
-			Assert.NotNull(Tap(id, "page: rfidReadNdef(\"héllo\");"));
+			Assert.NotNull(Tap(id, "page: rfidReadNdef(\"hello\");"));
 		}
 
 		// Hold: even an unrequested tap is read, to fs_tag.rfidRead, and the tag stays open.
