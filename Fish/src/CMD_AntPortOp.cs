@@ -50,7 +50,7 @@ namespace Fish
         {
             public byte bState;
             public byte PowerOff = 0x00;
-            public byte PowerOn = (byte)0xFF;
+            public byte PowerOn = 0xFF;
             State(byte bState)
             {
                 this.bState = bState;
@@ -96,7 +96,7 @@ namespace Fish
             public int getPowerLevel()
             {
                 // The power level is byte 3 of the reply.
-                return (int)mResponse[3];
+                return mResponse[3];
             }
 
         }

@@ -58,7 +58,7 @@ namespace Fish
 	        /// </summary>
 	        public int getTagNumber()
 	        {
-	            return (int)mResponse[3];
+	            return mResponse[3];
 	        }
 	        
 	        /// <summary>
@@ -69,7 +69,7 @@ namespace Fish
 	        public string getTagId()
 	        {
 	            string strId = "";
-	            int end = 5 + (int)mResponse[4];
+	            int end = 5 + mResponse[4];
 	            for (int i = 7; i < end && i < mResponse.Length; i++)
 	            {
 	                strId = strId + mResponse[i].ToString("X2") + (((i - 7) % 2) != 1 ? "" : " ");

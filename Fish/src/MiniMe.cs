@@ -34,7 +34,6 @@ namespace Fish
         public UsbCommunication mUsbCommunication = UsbCommunication.newInstance();
         public bool shouldRead = true;
         private TextView mUsbState;
-        private MtiCmd mMtiCmd;
         public int numTags;
         public String tagId;
         public bool alreadyRunning = false;
@@ -143,8 +142,7 @@ namespace Fish
         public void setPowerLevel(int level)
         {
             FSUtil.FSLog("setPowerLevel", level.ToString());
-            MtiCmd mMtiCmd = new CMD_AntPortOp.RFID_AntennaPortSetPowerLevel(mUsbCommunication);
-            CMD_AntPortOp.RFID_AntennaPortSetPowerLevel mSetPowerLevel = (CMD_AntPortOp.RFID_AntennaPortSetPowerLevel)mMtiCmd;
+            CMD_AntPortOp.RFID_AntennaPortSetPowerLevel mSetPowerLevel = new CMD_AntPortOp.RFID_AntennaPortSetPowerLevel(mUsbCommunication);
             bool ret = mSetPowerLevel.setCmd((byte)level);
             FSUtil.FSLog("setPowerLevel", "result: " + ret);
         }
@@ -154,8 +152,7 @@ namespace Fish
         public void setPowerState()
         {
             FSUtil.FSLog("setPowerState", "");
-            MtiCmd mMtiCmd = new CMD_PwrMgt.RFID_PowerEnterPowerState(mUsbCommunication);
-            CMD_PwrMgt.RFID_PowerEnterPowerState mSetPowerState = (CMD_PwrMgt.RFID_PowerEnterPowerState)mMtiCmd;
+            CMD_PwrMgt.RFID_PowerEnterPowerState mSetPowerState = new CMD_PwrMgt.RFID_PowerEnterPowerState(mUsbCommunication);
             
         }
 
@@ -274,8 +271,7 @@ namespace Fish
                         // Tracks whether anything was reported in this pass. The connection check
                         // only runs on passes that sent nothing.
                         bool sentToServer = false;
-                        mMtiCmd = new CMD_Iso18k6cTagAccess.RFID_18K6CTagInventory(mUsbCommunication);
-                        CMD_Iso18k6cTagAccess.RFID_18K6CTagInventory m18K6CTagInventory = (CMD_Iso18k6cTagAccess.RFID_18K6CTagInventory)mMtiCmd;
+                        CMD_Iso18k6cTagAccess.RFID_18K6CTagInventory m18K6CTagInventory = new CMD_Iso18k6cTagAccess.RFID_18K6CTagInventory(mUsbCommunication);
                         CMD_Iso18k6cTagAccess.Action mAction = new CMD_Iso18k6cTagAccess.Action(CMD_Iso18k6cTagAccess.Action.StartInventory);
                         if (m18K6CTagInventory.setCmd(mAction))
                         {
@@ -442,8 +438,7 @@ namespace Fish
             /* user defined variables */
             String strPassword = "00000000";
             long mPassword = Java.Lang.Long.ParseLong(strPassword, 16);
-            mMtiCmd = new CMD_Iso18k6cTagAccess.RFID_18K6CTagRead(mUsbCommunication);
-            CMD_Iso18k6cTagAccess.RFID_18K6CTagRead m18K6CTagRead = (CMD_Iso18k6cTagAccess.RFID_18K6CTagRead)mMtiCmd;
+            CMD_Iso18k6cTagAccess.RFID_18K6CTagRead m18K6CTagRead = new CMD_Iso18k6cTagAccess.RFID_18K6CTagRead(mUsbCommunication);
             int len = 1;
             CMD_Iso18k6cTagAccess.MemoryBank mBank = new CMD_Iso18k6cTagAccess.MemoryBank(CMD_Iso18k6cTagAccess.MemoryBank.User);
             // The address is cast to a byte. readBlocks doubles block numbers, so caller block 128
@@ -472,8 +467,7 @@ namespace Fish
                 /* user defined variables */
                 String strPassword = "00000000";
                 long mPassword = Java.Lang.Long.ParseLong(strPassword, 16);
-                mMtiCmd = new CMD_Iso18k6cTagAccess.RFID_18K6CTagWrite(mUsbCommunication);
-                CMD_Iso18k6cTagAccess.RFID_18K6CTagWrite m18K6CTagWrite = (CMD_Iso18k6cTagAccess.RFID_18K6CTagWrite)mMtiCmd;
+                CMD_Iso18k6cTagAccess.RFID_18K6CTagWrite m18K6CTagWrite = new CMD_Iso18k6cTagAccess.RFID_18K6CTagWrite(mUsbCommunication);
                 // Pads with "0" to a multiple of four hex chars: "7b2" becomes "7b20" and "7b"
                 // becomes "7b00".
                 int mod = strData.Length % 4;

@@ -83,7 +83,7 @@ namespace Fish
 				// Reply layout: byte 0 is the opcode plus one, byte 2 is the status, data starts
 				// at byte 4. Success needs both the echo and status 0; for example inventory 0x31
 				// expects 0x32.
-				mStatus = (byte)mResponse [2];
+				mStatus = mResponse [2];
 
 				// Refreshes the status text that callers read later through getStatus.
 				getStatus ();
@@ -126,7 +126,7 @@ namespace Fish
 		public String responseData(int length) {
 			string strData = "";
 			for (int i = 0; i < (length * 2); i++) {
-				strData = strData + (((mResponse[4 + i] & 0xFF) >= 0x00 && (mResponse[4 + i] & 0xFF) <= 0x0F) ? "0" + Java.Lang.Integer.ToHexString(0xFF & (int)mResponse[4 + i]) : Java.Lang.Integer.ToHexString(0xFF & (int)mResponse[4 + i])) + (((i % 2) != 1) ? "" : " ");
+				strData = strData + (((mResponse[4 + i] & 0xFF) >= 0x00 && (mResponse[4 + i] & 0xFF) <= 0x0F) ? "0" + Java.Lang.Integer.ToHexString(0xFF & mResponse[4 + i]) : Java.Lang.Integer.ToHexString(0xFF & mResponse[4 + i])) + (((i % 2) != 1) ? "" : " ");
 			}
 			return strData.ToUpper();
 		}
@@ -229,7 +229,7 @@ namespace Fish
 			for (int i = 0; i < BtoS.Length; i++) {
 				// Every byte is followed by a space, including the last, because i never equals
 				// BtoS.Length inside the loop.
-				strData = strData + (((BtoS[i] & 0xFF) >= 0x00 && (BtoS[i] & 0xFF) <= 0x0F) ? "0" + Java.Lang.Integer.ToHexString(0xFF & (int)BtoS[i]) : Java.Lang.Integer.ToHexString(0xFF & (int)BtoS[i])) + ((i != BtoS.Length) ? " " : "");
+				strData = strData + (((BtoS[i] & 0xFF) >= 0x00 && (BtoS[i] & 0xFF) <= 0x0F) ? "0" + Java.Lang.Integer.ToHexString(0xFF & BtoS[i]) : Java.Lang.Integer.ToHexString(0xFF & BtoS[i])) + ((i != BtoS.Length) ? " " : "");
 			}
 			return strData.ToUpper();
 		}
@@ -242,8 +242,7 @@ namespace Fish
 			int len = StoB.Length / 2;
 			byte[] ByteCmd = new byte[len];
 			for (int i = 0; i < len; i++) {
-				string strTemp;
-				strTemp = StoB.Substring(2 * i, 2 * i + 2 - 2 * i);
+				string strTemp = StoB.Substring(2 * i, 2);
 				ByteCmd[i] = (byte)Java.Lang.Integer.ParseInt(strTemp, 16);
 			}
 			return ByteCmd;

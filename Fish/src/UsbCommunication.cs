@@ -245,8 +245,7 @@ namespace Fish
                     return response;
                 }
                 if (DEBUG) FSUtil.FSLog("getInRequest", "something in pool");
-                var blah = mInRequestPool.RemoveFirst(); // Response Data return
-                return (Android.Hardware.Usb.UsbRequest)blah;
+                return (Android.Hardware.Usb.UsbRequest)mInRequestPool.RemoveFirst(); // Response Data return
             }
         }
 
