@@ -601,11 +601,8 @@ public class KioskReader
     
     public static int nextStepTime(string min, string max)
     {
-        float minFloat = Convert.ToInt32((String)simulation[min]);
-        float maxFloat = Convert.ToInt32((String)simulation[max]);
-        
-        Int32 minInt = (int)minFloat;
-        Int32 maxInt = (int)maxFloat;
+        int minInt = Convert.ToInt32((String)simulation[min]);
+        int maxInt = Convert.ToInt32((String)simulation[max]);
         int randVal = simRandom.Next(minInt, maxInt);
         
         // The returned time is an absolute simulation time in ms, taken from the current
@@ -788,8 +785,8 @@ public class KioskReader
                     {                        
                         // The block id comes from the first entry before '='. For
                         // "04=11223344,05=..." that is "04", and a read failure reports "04=".
-                        string TempBlock = blocks;
-                        if(blocks.Contains("=")) TempBlock = blocks.Split('=')[0];
+                        string firstBlock = blocks;
+                        if(blocks.Contains("=")) firstBlock = blocks.Split('=')[0];
                         // The sequence ends here, so the next one starts at its first block.
                         blockIndex = 0;
                         blockStrMulti = "";
@@ -798,7 +795,7 @@ public class KioskReader
                         {
                             foundTag = false;
                             waitingForRW = false;
-                            string inDataCombo = TempBlock + "=";
+                            string inDataCombo = firstBlock + "=";
                             FSUtil.rfidFinished(lastTag, inDataCombo);
                         }
                         else if(FSUtil.rfidMode == "write")
@@ -965,24 +962,24 @@ public class KioskReader
             
             currentBatchBlock = currentBatchBlock.Replace("\"", "");
             
-            string HFRW = "";
+            string hfCommand = "";
             if(FSUtil.rfidMode == "read")
-                HFRW = "HF RB " + currentBatchBlock + " 1";
+                hfCommand = "HF RB " + currentBatchBlock + " 1";
             else if(FSUtil.rfidMode == "write")
             {
                 string []blockarray2 = currentBatchBlock.Split('=');
                 string blockIndexStr = blockarray2[0];
                 string writeBlock = blockarray2[1];
                 writeBlock = endianAdj(writeBlock);
-                HFRW = "HF WB " + blockIndexStr + " 1 " + writeBlock;
-                lastKioskCmd = HFRW;
+                hfCommand = "HF WB " + blockIndexStr + " 1 " + writeBlock;
+                lastKioskCmd = hfCommand;
             }
             
-            lastKioskCmd = HFRW;
-            FSUtil.FSLog("startRfid kioskCmd", HFRW);
+            lastKioskCmd = hfCommand;
+            FSUtil.FSLog("startRfid kioskCmd", hfCommand);
             waitingForRW = true;
             hfCount = 0;
-            sendCommand(HFRW);    
+            sendCommand(hfCommand);    
         }
      }
 

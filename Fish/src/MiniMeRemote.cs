@@ -77,9 +77,7 @@ namespace Fish
 			try{
 				// A new socket is created for every packet and closed once it is sent.
 				Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-				IPAddress broadcast = IPAddress.Parse(IPAddress.Loopback.ToString());
-
-				IPEndPoint ep = new IPEndPoint(broadcast, 11000);
+				IPEndPoint ep = new IPEndPoint(IPAddress.Loopback, 11000);
 				byte[] sendBytes = Encoding.ASCII.GetBytes(sendStr);
 				socket.SendTo(sendBytes,ep);
 				socket.Close();
@@ -95,8 +93,7 @@ namespace Fish
 
 			// The packet is the current mode and the block list joined by ';', for example
 			// "mode;blocks".
-			var v = FSUtil.rfidMode+";"+blocksStr;
-			sendDataPacket(v);
+			sendDataPacket(FSUtil.rfidMode+";"+blocksStr);
 		}
 		public void setDisconnected()
 		{
@@ -121,7 +118,6 @@ namespace Fish
 			while (true)
 			{
 				
-				bool runThread = false;
 				try{
 					string returnData;
 
@@ -130,9 +126,7 @@ namespace Fish
 					
 					returnData = Encoding.ASCII.GetString(bytes);
 					counts++;
-					runThread = true;
-					if(runThread)
-						MainClass.Instance.RunOnUiThread(() => FSUtil.processGetRfid(returnData));
+					MainClass.Instance.RunOnUiThread(() => FSUtil.processGetRfid(returnData));
 						
 				}catch(Exception e)
 				{

@@ -23,7 +23,7 @@ namespace Fish
 
         public static bool useB = true;
 
-        public static NfcV mClassic;
+        public static NfcV mNfcV;
 
         public static string tagId;
         public static int numBlocks;
@@ -74,7 +74,7 @@ namespace Fish
                         FSUtil.FSLog("tag", tagType);
                     }
                 
-                    mClassic = NfcV.Get(tag);
+                    mNfcV = NfcV.Get(tag);
 				}
 			} catch (System.Exception e) {
 				FSUtil.FSLog("tag", "createTag error: " + e.ToString());
@@ -131,10 +131,9 @@ namespace Fish
                 NdefRecord fullRecord = msg.GetRecords()[0];
                 FSUtil.FSLog("tag", "after GetRecprds");
                 byte[] payload = fullRecord.GetPayload();
-                // createRecord writes the text as UTF-8, so the payload is read as it is.
-                byte[] inUTF8 = payload;
                 FSUtil.FSLog("tag", "after iso");
-                char[] str = System.Text.Encoding.UTF8.GetChars(inUTF8, 0, inUTF8.Length);
+                // createRecord writes the text as UTF-8, so the payload is read as it is.
+                char[] str = System.Text.Encoding.UTF8.GetChars(payload, 0, payload.Length);
                 char[] str2 = new char[str.Length - 3];
                 System.Array.Copy(str, 3, str2, 0, str.Length - 3);
                 retval = new string (str2);
@@ -248,7 +247,7 @@ namespace Fish
             string retval = "";
             try
             {
-                mClassic.Connect();
+                mNfcV.Connect();
 
                 byte[] cmd;
                 // command
@@ -256,7 +255,7 @@ namespace Fish
                 byte[] result = null;
                 try
                 {
-                    result = mClassic.Transceive(cmd);
+                    result = mNfcV.Transceive(cmd);
                     if (result.Length == 6)
                     {      // for read block
 
@@ -273,7 +272,7 @@ namespace Fish
             catch {}
               try
             {
-                mClassic.Close();
+                mNfcV.Close();
 
             }
             catch { }
@@ -284,7 +283,7 @@ namespace Fish
             string retval = "";
             try
             {
-                mClassic.Connect();
+                mNfcV.Connect();
 
                 byte[] cmd;
                 // command: stay quiet is sent addressed (flag 0x20), with the tag's id after it
@@ -296,7 +295,7 @@ namespace Fish
                 byte[] result = null;
                 try
                 {
-                    result = mClassic.Transceive(cmd);
+                    result = mNfcV.Transceive(cmd);
                     if (result.Length == 6)
                     {
 
@@ -315,7 +314,7 @@ namespace Fish
             catch { }
             try
             {
-                mClassic.Close();
+                mNfcV.Close();
             }
             catch { }
             return retval;
@@ -376,7 +375,7 @@ namespace Fish
         public int GetHexVal(char hex)
         {
 
-            int val = (int)hex;
+            int val = hex;
             return val - (val < 58 ? 48 : 55);
             // uppercase only
         }
@@ -404,12 +403,12 @@ namespace Fish
 
 			try
 			{
-				mClassic.Connect();
+				mNfcV.Connect();
 				byte[] result = null;
 				
 				try
 				{
-					result = mClassic.Transceive(cmd);
+					result = mNfcV.Transceive(cmd);
 				}
 				catch {}
 				success = true;
@@ -420,7 +419,7 @@ namespace Fish
 			}
             try
             {
-                mClassic.Close();
+                mNfcV.Close();
             }
             catch { }
             FSUtil.FSLog("Write Block #" + pos.ToString(), success.ToString());
