@@ -187,9 +187,9 @@ namespace Fish
 					hue += 360;
 				}
 			}
-			*hsv 		= (float)hue / (float)360.0;
-			*(hsv + 1) 	= (float)sat;
-			*(hsv + 2) 	= (float)val;
+			*hsv 		= hue / 360f;
+			*(hsv + 1) 	= sat;
+			*(hsv + 2) 	= val;
 			*(hsv + 3) 	= *(color + 3);
 		}
 

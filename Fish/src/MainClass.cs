@@ -57,7 +57,7 @@ namespace Fish
 
 		public static bool rfidHolding = false;
 
-		public static NativeCamera cameraInstance2 = null;
+		public static NativeCamera cameraInstance = null;
 
         protected override void OnCreate(Bundle bundle)
         {
@@ -237,11 +237,11 @@ namespace Fish
 		{
 			PackageManager pm = Instance.PackageManager;
 			try {
-				Intent LaunchIntent = pm.GetLaunchIntentForPackage(packageName);
-				if(LaunchIntent!=null)
+				Intent launchIntent = pm.GetLaunchIntentForPackage(packageName);
+				if(launchIntent!=null)
 				{
-					LaunchIntent.AddCategory(Intent.CategoryLauncher);
-					Instance.StartActivity(LaunchIntent);
+					launchIntent.AddCategory(Intent.CategoryLauncher);
+					Instance.StartActivity(launchIntent);
 				}
 			}catch(System.Exception e)
 			{
@@ -263,8 +263,8 @@ namespace Fish
 		public static string getDeviceId(Context context)
 		{
 			TelephonyManager telephonyManager = context.GetSystemService(Context.TelephonyService) as TelephonyManager;
-			string phoneNumber = telephonyManager.DeviceId != null ? telephonyManager.DeviceId : "UNAVAILABLE";
-			return phoneNumber;
+			string deviceId = telephonyManager.DeviceId != null ? telephonyManager.DeviceId : "UNAVAILABLE";
+			return deviceId;
 		}
 
 		// updateBatteryStatus stores BatteryLevel as a whole percent in currentStatus.
@@ -306,13 +306,13 @@ namespace Fish
                     if (FSUtil.rfidPending == false || FSUtil.authPending == true)
                     {
                         reader.Finish();
-                        if (cameraInstance2 != null)
+                        if (cameraInstance != null)
                         {
                             Intent result1 = new Intent();
                             result1.PutExtra("pictureTaken", false);
-                            cameraInstance2.SetResult(Android.App.Result.Canceled, result1);
-                            cameraInstance2.Finish();
-                            cameraInstance2 = null;
+                            cameraInstance.SetResult(Android.App.Result.Canceled, result1);
+                            cameraInstance.Finish();
+                            cameraInstance = null;
                         }
 						rfidHolding = false;
 						return;
@@ -536,11 +536,11 @@ namespace Fish
 
                 if (width > height)
                 {
-                    inSampleSize = (float)height / (float)reqHeight;
+                    inSampleSize = height / reqHeight;
                 }
                 else
                 {
-                    inSampleSize = (float)width / (float)reqWidth;
+                    inSampleSize = width / reqWidth;
                 }
             }
             inSampleSize = Math.Ceiling(inSampleSize);
@@ -613,7 +613,7 @@ namespace Fish
                     String device = Android.OS.Build.Device;
                     FSUtil.FSLog("device", device);
 
-						matrix.PostRotate((float)FSUtil.finalImageRotate);
+						matrix.PostRotate(FSUtil.finalImageRotate);
 
                     // The rotated bitmap is written to FSUtil.pictureFilePath, not to pictureName.
                     // With 90 or 270 degrees the width and height are swapped.
@@ -662,20 +662,17 @@ namespace Fish
         // Only the overlay's bounds are decoded, not its pixels.
         public static byte[] chromaKeyForOverlay(int width, int height)
         {
-            BitmapFactory.Options options;
-
-            BitmapFactory.Options options2 = new BitmapFactory.Options();
-            options2.InJustDecodeBounds = true;
-            options = options2;
+            BitmapFactory.Options options = new BitmapFactory.Options();
+            options.InJustDecodeBounds = true;
 
             BitmapFactory.DecodeFile(FSUtil.files.DefaultRoot + FSUtil.cameraOverlayDefaultImage, options);
 
             string fileSize = options.OutWidth + "x" + options.OutHeight;
             FSUtil.FSLog("chromaKeyForOverlay", "overlay size: " + fileSize);
 
-            BitmapFactory.Options options3 = new BitmapFactory.Options();
-            options3.InMutable = true;
-            Bitmap picture = BitmapFactory.DecodeFile(FSUtil.pictureFilePath, options3);
+            BitmapFactory.Options pictureOptions = new BitmapFactory.Options();
+            pictureOptions.InMutable = true;
+            Bitmap picture = BitmapFactory.DecodeFile(FSUtil.pictureFilePath, pictureOptions);
 
             // Clearing alpha makes the photo opaque before it is scaled and written as PNG.
             picture.HasAlpha = false;
@@ -852,10 +849,10 @@ namespace Fish
 		// shown.
 		public static void onHardRestart()
 		{
-			bool isFishRoot = System.IO.File.Exists(FSUtil.files.FishRoot + "initContext.json");
+			bool hasInitContext = System.IO.File.Exists(FSUtil.files.FishRoot + "initContext.json");
 			FSUtil.FSLog ("onHardRestart defaultroot", FSUtil.files.DefaultRoot);
 
-			if (System.IO.File.Exists(FSUtil.files.DefaultRoot + "index.html") && isFishRoot != false) {
+			if (System.IO.File.Exists(FSUtil.files.DefaultRoot + "index.html") && hasInitContext != false) {
 				string customer = (string)FSUtil.currentEvent[ "customer" ];
 				FSUtil.FSLog ("customer", customer);
                 FSUtil.FSLog("host", (string)FSUtil.currentEvent["HostUrl"]);
@@ -991,49 +988,49 @@ namespace Fish
         // returns "", and on any failure "error".
         public static String getLastPictureFromCameraUSB(String fullPath, String name)
         {
-            MtpDevice del = null;
+            MtpDevice mtpDevice = null;
             UsbDeviceConnection connection = null;
             try
             {
                 String path = "";
 
                 UsbDevice cameraDevice = MainClass.cameraDevice;
-                MiniMe mServer = MiniMe.GetInstance();
-                del = new MtpDevice(cameraDevice);
+                MiniMe miniMe = MiniMe.GetInstance();
+                mtpDevice = new MtpDevice(cameraDevice);
 
-                connection = mServer.mManager.OpenDevice(cameraDevice);
+                connection = miniMe.mManager.OpenDevice(cameraDevice);
                 FSUtil.FSLog("connection", connection.ToString());
 
-                bool r1 = del.Open(connection);
+                bool opened = mtpDevice.Open(connection);
                 // A failed open resets the reader-connected flags of the shared MiniMe, and the
                 // method then carries on.
-                if (!r1)
-                    mServer.resetReaderConnectedFlags();
-                FSUtil.FSLog("mtpDeviceOpen", r1.ToString());
-                String name1 = del.DeviceName;
-                FSUtil.FSLog("deviceName", name1);
-                int[] storageIDs = del.GetStorageIds();
+                if (!opened)
+                    miniMe.resetReaderConnectedFlags();
+                FSUtil.FSLog("mtpDeviceOpen", opened.ToString());
+                String deviceName = mtpDevice.DeviceName;
+                FSUtil.FSLog("deviceName", deviceName);
+                int[] storageIDs = mtpDevice.GetStorageIds();
                 int sid = storageIDs[0];
                 FSUtil.FSLog("storageID", sid.ToString());
-                int[] objs = del.GetObjectHandles(sid, 0, 0);
+                int[] objs = mtpDevice.GetObjectHandles(sid, 0, 0);
                 int topH;
                 int topLayerH;
                 int picH;
                 topH = objs[0];
-                objs = del.GetObjectHandles(sid, 0, topH);
+                objs = mtpDevice.GetObjectHandles(sid, 0, topH);
                 topLayerH = objs[0];
-                objs = del.GetObjectHandles(sid, 0, topLayerH);
+                objs = mtpDevice.GetObjectHandles(sid, 0, topLayerH);
 
                 int last = objs.Length - 1;
                 picH = objs[last];
-                MtpObjectInfo moi = del.GetObjectInfo(picH);
+                MtpObjectInfo moi = mtpDevice.GetObjectInfo(picH);
                 FSUtil.FSLog("objectInfo", moi.Name + " " + moi.CompressedSize + " " + moi.Format);
                 // The whole object is read into memory at its reported compressed size.
-                byte[] jayPEG = del.GetObject(picH, moi.CompressedSize);
-                FSUtil.FSLog("picObject result", jayPEG.Length.ToString());
-                File.WriteAllBytes(fullPath + name, jayPEG);
+                byte[] jpeg = mtpDevice.GetObject(picH, moi.CompressedSize);
+                FSUtil.FSLog("picObject result", jpeg.Length.ToString());
+                File.WriteAllBytes(fullPath + name, jpeg);
 
-                del.Close();
+                mtpDevice.Close();
                 connection.Close();
                 return path;
             }
@@ -1041,8 +1038,8 @@ namespace Fish
             {
                 FSUtil.FSLog("getLastPictureFromCameraUSB error", e.ToString());
                 // The camera is let go on a failure too, so it is not left claimed.
-                if (del != null)
-                    del.Close();
+                if (mtpDevice != null)
+                    mtpDevice.Close();
                 if (connection != null)
                     connection.Close();
                 return "error";

@@ -37,7 +37,7 @@ namespace Fish
         {
 			base.OnCreate (bundle);
 			FSUtil.cameraActivityInstance = this;
-			MainClass.cameraInstance2 = this;
+			MainClass.cameraInstance = this;
 			mPreview = new Preview (this);
 			mPreview.AlwaysDrawnWithCacheEnabled = true;
 
@@ -128,7 +128,6 @@ namespace Fish
 			Matrix matrix = new Matrix();
 
 
-			string device_model = Build.Device;
 			// In portrait, images are turned by -90 degrees to match the capture orientation.
 			if (FSUtil.orientation != Android.Content.Res.Orientation.Landscape)
 			{
@@ -163,7 +162,6 @@ namespace Fish
 			Matrix matrix = new Matrix();
 
 
-			string device_model = Build.Device;
 			if (FSUtil.orientation != Android.Content.Res.Orientation.Landscape)
 			{
 				matrix.PostRotate(-90);

@@ -182,8 +182,8 @@ namespace Fish
                 {
                     // The orientation only drives a log entry; the preview display is set the same
                     // way in every orientation.
-                    int ScreenOrientation = NativeCamera.dsp.Orientation;
-                    if (ScreenOrientation == (int)SurfaceOrientation.Rotation0 || ScreenOrientation == (int)SurfaceOrientation.Rotation180)
+                    int screenOrientation = NativeCamera.dsp.Orientation;
+                    if (screenOrientation == (int)SurfaceOrientation.Rotation0 || screenOrientation == (int)SurfaceOrientation.Rotation180)
                         Android.Util.Log.Info("portraitCheck", "true");
 
                     mCamera.SetPreviewDisplay(holder);
@@ -377,8 +377,7 @@ namespace Fish
 
         public static Android.Graphics.Bitmap convertToBitmap(byte[] data)
         {
-            Android.Graphics.Bitmap b1 = Android.Graphics.BitmapFactory.DecodeByteArray(data, 0, data.Length);
-            return b1;
+            return Android.Graphics.BitmapFactory.DecodeByteArray(data, 0, data.Length);
         }
 
         /// <summary>

@@ -87,9 +87,8 @@ namespace Fish {
 			// Copies the asset only when no local file exists, so an existing local database is
 			// kept even if the bundled asset changes.
 			if (!File.Exists (dbPath)) {
-				Stream input = null;
 				// read file from assets
-				input = MainClass.Instance.Assets.Open (filePath);
+				Stream input = MainClass.Instance.Assets.Open (filePath);
 				// create output file
 
 				using (FileStream output = File.Create(dbPath))

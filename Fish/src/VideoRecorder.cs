@@ -158,7 +158,6 @@ namespace Fish
 
 			Matrix matrix = new Matrix();
 		 
-			string device_model = Build.Device;
 			ImageBitmap = Bitmap.CreateBitmap(ImageBitmap, 0, 0,
 									  ImageBitmap.Width, ImageBitmap.Height,
 									  matrix, true);
@@ -196,8 +195,8 @@ namespace Fish
 				mediaRecorder = new MediaRecorder();
 				mediaRecorder.SetCamera(camera);
 					
-				var preveiwSizes = paras.SupportedPreviewSizes;
-				Android.Hardware.Camera.Size optimalSize = GetOptimalPreviewSize(preveiwSizes, wantedWidth, wantedHeight);
+				var previewSizes = paras.SupportedPreviewSizes;
+				Android.Hardware.Camera.Size optimalSize = GetOptimalPreviewSize(previewSizes, wantedWidth, wantedHeight);
 				FSUtil.FSLog("wantedSize",wantedWidth+"x"+wantedHeight);
 				FSUtil.FSLog("videoSize",optimalSize.Width+"x"+optimalSize.Height);
 				mediaRecorder.SetAudioSource(AudioSource.Camcorder);
