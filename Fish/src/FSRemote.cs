@@ -593,7 +593,7 @@ namespace Fish
                             FSUtil.FSLog("sendTransaction", "reset network");
                             numCheckinFails = 0;
                             MainClass.resetNetwork();
-                            restartingNetwork = (30);
+                            restartingNetwork = 30;
                         }
 
                     }
@@ -705,18 +705,18 @@ namespace Fish
                             sendtimeout = 120000;
                         else sendtimeout = 90000;
                         // A callback entry has the form "callback: name;payload". After the prefix
-                        // is removed, th[0] is the script function name and th[1], the whole rest
-                        // with any further ';', is sent.
-                        string[] th = _compressedCommand.Split(new char[] { ';' }, 2);
+                        // is removed, callbackParts[0] is the script function name and
+                        // callbackParts[1], the whole rest with any further ';', is sent.
+                        string[] callbackParts = _compressedCommand.Split(new char[] { ';' }, 2);
                         bool hasCallback = false;
 
-                        if (th[0].Contains("callback: "))
+                        if (callbackParts[0].Contains("callback: "))
                         {
-                            th[0] = th[0].Replace("callback: ", "");
+                            callbackParts[0] = callbackParts[0].Replace("callback: ", "");
                             hasCallback = true;
-                            FSUtil.FSLog("asdf", "callback[0]: " + th[0]);
-                            FSUtil.FSLog("asdf", "callback[1]: " + th[1]);
-                            responsecode = sendTransaction(ref th[1], sendtimeout);
+                            FSUtil.FSLog("asdf", "callback[0]: " + callbackParts[0]);
+                            FSUtil.FSLog("asdf", "callback[1]: " + callbackParts[1]);
+                            responsecode = sendTransaction(ref callbackParts[1], sendtimeout);
                         }
                         else
                         {
@@ -765,7 +765,7 @@ namespace Fish
                                 // A reply that does not parse leaves callbackArgument null, so no
                                 // script call is made.
                                 if (callbackArgument != null)
-                                    MainClass.jsCall(th[0] + "(" + callbackArgument + ");");
+                                    MainClass.jsCall(callbackParts[0] + "(" + callbackArgument + ");");
                             }
                         }
                         // Strings over 1,000,000 characters are released and collected right away

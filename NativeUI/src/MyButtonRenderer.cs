@@ -37,11 +37,9 @@ namespace NativeUI
 
             if (Control != null)
             {
-                Android.Widget.Button btn = Control as Android.Widget.Button;
-                
                 // One shared listener serves every button. It finds the renderer through the
                 // native view's Tag.
-                btn.SetOnClickListener (ButtonClickListener.Instance.Value);
+                Control.SetOnClickListener (ButtonClickListener.Instance.Value);
             }
         }
 
