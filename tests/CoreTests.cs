@@ -43,6 +43,7 @@ namespace Fish.Tests
 			string log = FSUtil.files.LogFile;
 			long from = File.Exists(log) ? new FileInfo(log).Length : 0;
 			action();
+			lock (FSFileManager.logLock)
 			using (FileStream f = File.OpenRead(log)) {
 				f.Seek(Math.Min(from, f.Length), SeekOrigin.Begin);
 				return new StreamReader(f).ReadToEnd();

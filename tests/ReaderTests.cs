@@ -428,7 +428,7 @@ namespace Fish.Tests
 			try {
 				App.Run("usb attach camera " + folder, "usb: attached");
 				int start = File.ReadAllText(FSUtil.files.LogFile).Length;
-				Func<string> logged = () => File.ReadAllText(FSUtil.files.LogFile).Substring(start);
+				Func<string> logged = () => { lock (FSFileManager.logLock) return File.ReadAllText(FSUtil.files.LogFile).Substring(start); };
 				App.Run("usb detach camera", "usb: detached");
 				Assert.True(AndroidHost.WaitFor(() => logged().Contains("USB detached")));
 				Thread.Sleep(500);
