@@ -43,8 +43,15 @@ namespace Fish.Tests
 			string log = FSUtil.files.LogFile;
 			long from = File.Exists(log) ? new FileInfo(log).Length : 0;
 			action();
+			return LogSince(from);
+		}
+
+		// The log from byte offset from on, read under the log's lock: under Mono an open reader
+		// makes the app's own writes fail.
+		public static string LogSince(long from)
+		{
 			lock (FSFileManager.logLock)
-			using (FileStream f = File.OpenRead(log)) {
+			using (FileStream f = File.OpenRead(FSUtil.files.LogFile)) {
 				f.Seek(Math.Min(from, f.Length), SeekOrigin.Begin);
 				return new StreamReader(f).ReadToEnd();
 			}

@@ -427,8 +427,8 @@ namespace Fish.Tests
 			Directory.CreateDirectory(folder);
 			try {
 				App.Run("usb attach camera " + folder, "usb: attached");
-				int start = File.ReadAllText(FSUtil.files.LogFile).Length;
-				Func<string> logged = () => { lock (FSFileManager.logLock) return File.ReadAllText(FSUtil.files.LogFile).Substring(start); };
+				long start = new FileInfo(FSUtil.files.LogFile).Length;
+				Func<string> logged = () => Page.LogSince(start);
 				App.Run("usb detach camera", "usb: detached");
 				Assert.True(AndroidHost.WaitFor(() => logged().Contains("USB detached")));
 				Thread.Sleep(500);

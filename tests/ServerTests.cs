@@ -95,10 +95,7 @@ namespace Fish.Tests
 
 		static bool LogHas(long from, string text)
 		{
-			string log;
-			// Read under the log's lock: an open reader makes the app's own writes fail.
-			lock (FSFileManager.logLock) log = File.ReadAllText(FSUtil.files.LogFile);
-			return log.Substring((int)Math.Min(from, log.Length)).Contains(text);
+			return Tests.Page.LogSince(from).Contains(text);
 		}
 
 		[Fact]
